@@ -161,7 +161,7 @@ public static class ImageOps
         // Every pixel is filled as one little-endian uint, so the low byte lands in blue; the
         // tuple from EdgeColor is named B, G, R and is unpacked here in that order, giving B in
         // the lowest byte, then G, then R, with alpha 255 on top.
-        MemoryMarshal.Cast<byte, uint>(pixels).Fill(br | ((uint)bg << 8) | ((uint)bb << 16) | 0xFF000000);
+        MemoryMarshal.Cast<byte, uint>(pixels.AsSpan()).Fill(br | ((uint)bg << 8) | ((uint)bb << 16) | 0xFF000000);
 
         var rowBytes = source.Stride;
         for (var y = 0; y < source.Height; y++)
