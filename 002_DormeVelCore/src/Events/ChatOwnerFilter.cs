@@ -26,6 +26,12 @@ public sealed class ChatOwnerFilter
     /// <summary>Which names have posted which of those pickups.</summary>
     private readonly Dictionary<string, HashSet<string>> _matches = new(StringComparer.Ordinal);
 
+    /// <param name="agentName">The player's name when already known; blank means it is learned from the chat.</param>
+    public ChatOwnerFilter(string? agentName = null)
+    {
+        AgentName = string.IsNullOrWhiteSpace(agentName) ? null : agentName;
+    }
+
     public string? AgentName { get; private set; }
 
     public event EventHandler<string>? AgentNameFound;
@@ -41,7 +47,7 @@ public sealed class ChatOwnerFilter
             if (e.Kind != GameEventKind.Received)
             {
                 kept.Add(e);
-                if (e.Kind == GameEventKind.Pickup && AgentName == null)
+                if (e.Kind == GameEventKind.Item && AgentName == null)
                 {
                     _pickups.Add(e);
                 }

@@ -92,7 +92,7 @@ public static partial class EventParser
         {
             var loot = Trim(pick.Groups["item"].Value);
             if (!IsItemName(loot)) return null;
-            return new ParsedLine(GameEventKind.Loot, FeedNames.Item(loot), Junk: pick.Groups["junk"].Success);
+            return new ParsedLine(GameEventKind.Item, FeedNames.Item(loot), Junk: pick.Groups["junk"].Success);
         }
 
         if (Gain().Match(text) is { Success: true } gain)
@@ -105,7 +105,7 @@ public static partial class EventParser
             what = known;
             // The kind depends on the corrected name, so "Key" in the FeedNames result decides Key
             // over Material.
-            return new ParsedLine(what.Contains("key", StringComparison.OrdinalIgnoreCase) ? GameEventKind.Key : GameEventKind.Material,
+            return new ParsedLine(what.Contains("key", StringComparison.OrdinalIgnoreCase) ? GameEventKind.Key : GameEventKind.Resource,
                                   what, Number(gain.Groups["n"].Value));
         }
 
@@ -126,7 +126,7 @@ public static partial class EventParser
             // Names under eight characters are too short to be a real objective and are mostly
             // debris before a "3/5".
             if (!HasWord(what) || what.Length < 8) return null;
-            return new ParsedLine(GameEventKind.Leveled, $"{what} {obj.Groups["done"].Value}/{obj.Groups["total"].Value}");
+            return new ParsedLine(GameEventKind.Goal, $"{what} {obj.Groups["done"].Value}/{obj.Groups["total"].Value}");
         }
 
         return null;
@@ -149,7 +149,7 @@ public static partial class EventParser
         // fails.
         if (words.Count(w => w.Count(char.IsLetter) >= 2) < 2 || words.Length > 8
             || text.Length > 60 || text.Count(char.IsLetter) < text.Length * 0.6) return null;
-        return new ParsedLine(GameEventKind.Event, text);
+        return new ParsedLine(GameEventKind.Banner, text);
     }
 
     /// <summary>"&lt;name&gt; received &lt;item&gt;": the word before "received" is the agent,
@@ -169,7 +169,7 @@ public static partial class EventParser
             // The first "received"-like word decides the line; if its item is not known, the scan
             // does not go on.
             if (FeedNames.Received(what) is not { } item) return null;
-            return new ParsedLine(GameEventKind.Card, item, Agent: name);
+            return new ParsedLine(GameEventKind.Received, item, Agent: name);
         }
         return null;
     }

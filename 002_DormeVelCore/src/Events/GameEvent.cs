@@ -16,6 +16,12 @@ public enum GameEventKind
 
     /// <summary>A resource banked - DZC or quest PP.</summary>
     Resource,
+
+    /// <summary>An objective's progress: "X 3/5".</summary>
+    Goal,
+
+    /// <summary>A centre announcement.</summary>
+    Banner,
 }
 
 /// <param name="Junk">True when the name isn't in the catalog - salvage, a key, or something new.</param>

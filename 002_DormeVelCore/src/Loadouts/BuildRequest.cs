@@ -30,8 +30,8 @@ public sealed partial record BuildRequest(
     /// <summary>Weapon slots; the Signature Weapon is not one of them.</summary>
     private static readonly (LoadoutSlot Slot, string Key)[] WeaponSlots =
     [
-        (LoadoutSlot.PrimaryWeapon, "primary"),
-        (LoadoutSlot.SecondaryWeapon, "secondary"),
+        (LoadoutSlot.Primary, "primary"),
+        (LoadoutSlot.Secondary, "secondary"),
         (LoadoutSlot.Sidearm, "sidearm"),
     ];
 
@@ -55,9 +55,9 @@ public sealed partial record BuildRequest(
     /// </summary>
     public static BuildRequest FromReading(LoadoutReading reading)
     {
-        // Signature comes before Ultimate only by the enum's declared order of those two members.
+        // Skill1 comes before Skill2 only by the enum's declared order of those two members.
         var skills = reading.Slots
-            .Where(s => s.Slot is LoadoutSlot.SignatureSkill or LoadoutSlot.UltimateSkill)
+            .Where(s => s.Slot is LoadoutSlot.Skill1 or LoadoutSlot.Skill2)
             .OrderBy(s => s.Slot)
             .Select(ToSkill)
             .OfType<SkillRequest>()
@@ -65,7 +65,7 @@ public sealed partial record BuildRequest(
 
         // Only the first Signature Weapon slot is consulted; an unsure reading gives no
         // specialization even when its name carries a qualifier.
-        var weapon = reading.Slots.FirstOrDefault(s => s.Slot == LoadoutSlot.SignatureWeapon);
+        var weapon = reading.Slots.FirstOrDefault(s => s.Slot == LoadoutSlot.Signature);
         string? specialization = weapon is not null && weapon.IsSure && weapon.Best is { } best
             ? SpecializationOf(best.Name)
             : null;

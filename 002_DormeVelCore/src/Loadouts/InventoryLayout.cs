@@ -128,9 +128,9 @@ public sealed class InventoryLayout
 
     public static IReadOnlyList<InventoryTile> Tiles { get; } =
     [
-        new InventoryTile(LoadoutSlot.SignatureWeapon, new(1192, 192, 248, 98), new(1195, 192, 200, 98)),
-        new InventoryTile(LoadoutSlot.PrimaryWeapon, new(1190, 310, 250, 92), new(1225, 318, 175, 70)),
-        new InventoryTile(LoadoutSlot.SecondaryWeapon, new(1444, 302, 261, 96), new(1480, 308, 180, 75)),
+        new InventoryTile(LoadoutSlot.Signature, new(1192, 192, 248, 98), new(1195, 192, 200, 98)),
+        new InventoryTile(LoadoutSlot.Primary, new(1190, 310, 250, 92), new(1225, 318, 175, 70)),
+        new InventoryTile(LoadoutSlot.Secondary, new(1444, 302, 261, 96), new(1480, 308, 180, 75)),
         new InventoryTile(LoadoutSlot.Sidearm, new(1717, 295, 193, 95), new(1745, 300, 120, 80)),
         new InventoryTile(LoadoutSlot.Mask, new(1187, 437, 241, 95), new(1260, 440, 140, 90)),
         new InventoryTile(LoadoutSlot.Backpack, new(1438, 435, 262, 93), new(1525, 438, 140, 90)),

@@ -165,7 +165,7 @@ public static class HudLocator
     private static bool IsPickup(string text)
     {
         var parsed = EventParser.Parse(FeedType.Notifications, text);
-        return parsed?.Kind is GameEventKind.Item or GameEventKind.Craft or GameEventKind.Gain;
+        return parsed?.Kind is GameEventKind.Item or GameEventKind.Key or GameEventKind.Resource;
     }
 
     private static bool IsChat(string text)

@@ -80,12 +80,12 @@ public static class RollGrader
         // Not a catalog line: it still reads, just without a scale to grade it on.
         if (limit is null)
         {
-            return new GradedRoll(roll, Range: null, Quality: null, Core: core, Perfect: false);
+            return new GradedRoll(roll, Max: null, Quality: null, Core: core, Perfect: false);
         }
 
         if (limit.Perfect)
         {
-            return new GradedRoll(roll, Range: limit.Max, Quality: 1, Core: core, Perfect: true);
+            return new GradedRoll(roll, Max: limit.Max, Quality: 1, Core: core, Perfect: true);
         }
 
         // A Prototype's best is its Prototype maximum, where the roll has one; otherwise the ordinary maximum.
@@ -94,12 +94,12 @@ public static class RollGrader
         // A flat roll whose best is at most 1 has no usable scale, so it stays ungraded.
         if (!roll.Percent && best <= 1)
         {
-            return new GradedRoll(roll, Range: best, Quality: null, Core: core, Perfect: false);
+            return new GradedRoll(roll, Max: best, Quality: null, Core: core, Perfect: false);
         }
 
         // The clamp keeps a roll read slightly above its best, within Tolerance, from grading past
         // 1; a best of 12 and a read of 9 grades 0.75.
-        return new GradedRoll(roll, Range: best, Quality: Math.Clamp(roll.Value / best, 0, 1), Core: core, Perfect: false);
+        return new GradedRoll(roll, Max: best, Quality: Math.Clamp(roll.Value / best, 0, 1), Core: core, Perfect: false);
     }
 
     /// <summary>The item kind a core roll's name implies, where it implies one.</summary>

@@ -14,3 +14,6 @@ public sealed record ItemDrops(
     /// </summary>
     public DateTimeOffset Last => Drops[^1].At;
 }
+
+/// <summary>When an item dropped, and in which run.</summary>
+public sealed record ItemDrop(DateTimeOffset At, Guid SessionId);

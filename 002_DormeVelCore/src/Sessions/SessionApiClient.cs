@@ -92,7 +92,7 @@ public sealed class SessionApiClient
             429 => new SessionUploadException(
                 error ?? "slow_down",
                 "Lots of uploads at once, so the app waits a moment before the next one.",
-                retriable: true,
+                retryable: true,
                 retryAfter: response.Headers.RetryAfter?.Delta ?? TimeSpan.FromSeconds(60)) { Detail = description },
             400 or 413 or 415 => new SessionUploadException(
                 error ?? $"http_{status}",
@@ -103,7 +103,7 @@ public sealed class SessionApiClient
             _ => new SessionUploadException(
                 error ?? $"http_{status}",
                 $"tracker.example had a problem (error {status}). The app tries again later.",
-                retriable: true) { Detail = description },
+                retryable: true) { Detail = description },
         };
     }
 

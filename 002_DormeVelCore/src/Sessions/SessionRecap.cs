@@ -89,7 +89,7 @@ public sealed partial record SessionRecap
                 .Sum(e => e.Amount ?? 1), int.MaxValue),
             Loot = session.Events.Count(e => e.Kind == GameEventKind.Resource),
             AwardXp = xp,
-            Events = session.Events.Count(e => e.Kind == GameEventKind.Event),
+            Events = session.Events.Count(e => e.Kind == GameEventKind.Banner),
             BestDrop = best.Item1 is null ? null : new SessionDrop(best.Item1, best.Item2),
             TopXpSource = topSource.Reason is null || xp <= 0 ? null
                 : new XpSource(topSource.Reason, topSource.Amount, (double)topSource.Amount / xp),

@@ -152,3 +152,9 @@ public sealed record SessionStats
     private static string Key(string name) =>
         new(name.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
 }
+
+/// <summary>One run's rate, for the records.</summary>
+public sealed record SessionRate(Guid SessionId, DateTimeOffset StartedAt, TimeSpan Duration, double PerHour);
+
+/// <summary>One run's count, for the records.</summary>
+public sealed record SessionCount(Guid SessionId, DateTimeOffset StartedAt, int Count);

@@ -5,7 +5,7 @@ namespace DormeVel.Core.Sessions;
 /// non-2xx response) plus how to react: <see cref="Retryable"/> for network failures, timeouts and 5xx;
 /// <see cref="RetryAfter"/> for 429s. <see cref="IsUnauthorized"/> flags <c>invalid_token</c>.
 /// </summary>
-public sealed class SessionUploadException(string error, string message, bool retryable, TimeSpan? retryAfter = null)
+public sealed class SessionUploadException(string error, string message, bool retryable = false, TimeSpan? retryAfter = null)
     : Exception(message)
 {
     /// <summary>

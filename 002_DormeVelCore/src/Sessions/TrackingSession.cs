@@ -1,4 +1,6 @@
 using System.Text.Json.Serialization;
+using DormeVel.Core.Events;
+using DormeVel.Core.Regions;
 
 namespace DormeVel.Core.Sessions;
 
@@ -48,12 +50,14 @@ internal sealed class SessionSampleConverter : JsonConverter<SessionSample>
     }
 }
 
-/// <summary>A moment in a session: an activation or a currency gain.</summary>
-/// <param name="Kind">"activation" or "gain".</param>
-/// <param name="Text">What happened, for example "Credits" or "Combat Skill".</param>
-/// <param name="Amount">Currency involved, when known.</param>
+/// <summary>A moment in a session: a feed event, placed in seconds from the start.</summary>
+/// <param name="Kind">What kind of event it was.</param>
+/// <param name="Name">What happened, for example "Credits" or an item's name.</param>
+/// <param name="Amount">The amount involved, when known.</param>
+/// <param name="Junk">True when the item isn't in the catalog.</param>
+/// <param name="Agent">Who received it, for a chat line.</param>
 public sealed record SessionEvent(
-    double OffsetSeconds, string Kind, string Text, long? Amount = null);
+    double OffsetSeconds, GameEventKind Kind, string Name, long? Amount = null, bool Junk = false, string? Agent = null);
 
 /// <summary>
 /// One activity period recorded on this PC, pushed to the account so it appears on the
@@ -111,3 +115,11 @@ public sealed record TrackingSession
     [JsonIgnore]
     public bool HasData => Events.Count > 0 || Regions.Any(r => r.First != null || r.Changes > 0);
 }
+
+/// <summary>One HUD value over a session.</summary>
+/// <param name="First">The first value read; null when the region never read.</param>
+/// <param name="Capped">True when samples were dropped to keep the session small.</param>
+/// <param name="Gained">What the value rose by over the session; null without a gain.</param>
+public sealed record RegionSessionStats(
+    string Name, RegionValueKind Kind, long? First, long? Last, long? Min, long? Max, int Changes,
+    IReadOnlyList<SessionSample> Samples, bool Capped = false, long? Gained = null);

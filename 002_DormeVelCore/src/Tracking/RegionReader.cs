@@ -75,6 +75,10 @@ public sealed partial class RegionReader(IOcrEngine ocr)
         return reading;
     }
 
+    /// <summary>A number for an integer region; any text for the others.</summary>
+    private static bool HasValue(RegionReading reading)
+        => reading.Region.Kind == RegionValueKind.Integer ? reading.Number is not null : reading.Text.Length > 0;
+
     /// <summary>
     /// Parses an integer region's OCR text the way <see cref="ReadAtAsync"/> would: a plain integer
     /// region takes it outright, a fraction region keeps the numerator and also yields its

@@ -103,9 +103,9 @@ public sealed class VendorReader
             // The border strip's colour gives the rarity; the parsed rarity stands where
             // the strip says nothing.
             var highlighted = IsHighlighted(frame, layout.HighlightProbe(frame, row));
-            // Only attribute and core rows carry a rarity; other kinds get none even when the name
+            // Only gear and weapon rows carry a rarity; other kinds get none even when the name
             // parse found one.
-            var rarity = first.Kind is VendorItemKind.Attribute or VendorItemKind.Core
+            var rarity = first.Kind is VendorItemKind.Gear or VendorItemKind.Weapon
                 ? StripRarity(frame, layout.StripProbe(frame, row)) ?? first.Rarity
                 : null;
 
@@ -186,7 +186,7 @@ public sealed class VendorReader
     /// <summary>Whether the panel lacks the rolls this kind of item should show.</summary>
     internal static bool IsMissingRolls(VendorItemKind? kind, VendorPanelText panel) => kind switch
     {
-        VendorItemKind.Attribute or VendorItemKind.Core => panel.Core is null,
+        VendorItemKind.Gear or VendorItemKind.Weapon => panel.Core is null,
         VendorItemKind.Mod => panel.Core is null && panel.Attributes.Count == 0,
         _ => false,
     };

@@ -284,7 +284,7 @@ public static partial class VendorText
     }
 
     /// <summary>The first gear core other than Skill Tier that a panel line names, and where it sits.</summary>
-    internal static (string Core, NormalizedRect Bounds)? CoreLabel(IReadOnlyList<OcrTextLine> lines)
+    internal static (string Text, NormalizedRect Bounds)? CoreLabel(IReadOnlyList<OcrTextLine> lines)
     {
         foreach (var line in lines)
             if (GearCore(line.Text) is { } core and not "Skill Tier")
