@@ -75,7 +75,7 @@ public partial class App : Application
 
         // The updates page only exists once the window is shown, so a background launch does its
         // update run quietly here; manual updates run on the updates page.
-        if (background && await updates.UpdateSilentlyAsync("--background"))
+        if (background && await updates.UpdateSilentlyAsync(["--background"]))
         {
             Shutdown();
             return;

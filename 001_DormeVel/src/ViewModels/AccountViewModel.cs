@@ -520,7 +520,7 @@ public sealed class BuildSlotViewModel
     /// </summary>
     public string? Rarity => _reading.Rarity switch
     {
-        TileRarity.Gearset => "Gear set",
+        TileRarity.GearSet => "Gear set",
         TileRarity.HighEnd => "High-end",
         TileRarity.Exotic => "Exotic",
         _ => null
@@ -545,7 +545,7 @@ public sealed class BuildSlotViewModel
             : _reading.Rarity switch
             {
                 TileRarity.Exotic => nameof(LoadoutTone.Exotic),
-                TileRarity.Gearset => nameof(LoadoutTone.GearSet),
+                TileRarity.GearSet => nameof(LoadoutTone.GearSet),
                 TileRarity.HighEnd => nameof(LoadoutTone.HighEnd),
                 _ => nameof(LoadoutTone.None)
             };

@@ -127,7 +127,7 @@ public sealed partial class BuildViewModel : ObservableObject
     /// </summary>
     public string LoadoutHint => !HasActiveLoadout
         ? "Open it in the build planner to check the marked slots, add talents and attributes, and save it to your builds."
-        : main.Settings.LoadoutUpdates == LoadoutUpdates.OnReads
+        : main.Settings.LoadoutUpdates == LoadoutUpdates.Automatic
             ? "Reads from the game update it by themselves; a screenshot only when you send it."
             : !string.IsNullOrWhiteSpace(main.Settings.LoadoutHotkey)
                 ? $"Reads only show your build here. {main.Settings.LoadoutHotkey} reads it and updates your active loadout."
@@ -175,8 +175,8 @@ public sealed partial class BuildViewModel : ObservableObject
     {
         // Only features or sign-in state change what the site card can offer; other account
         // properties are ignored.
-        if (e.PropertyName != nameof(MainViewModel.AccountViewModel.Features)
-            && e.PropertyName != nameof(MainViewModel.AccountViewModel.State))
+        if (e.PropertyName != nameof(AccountViewModel.Features)
+            && e.PropertyName != nameof(AccountViewModel.State))
             return;
 
         OnPropertyChanged(nameof(CanOpenInPlanner));
@@ -214,7 +214,7 @@ public sealed partial class BuildViewModel : ObservableObject
             // Sends only after a read with recognised slots, for an account with an active
             // loadout, and only when the hotkey asked for it or the setting sends on every read.
             // An unrecognised screen never sends.
-            if (!sure || !HasActiveLoadout || !toLoadout && main.Settings.LoadoutUpdates != LoadoutUpdates.OnReads)
+            if (!sure || !HasActiveLoadout || !toLoadout && main.Settings.LoadoutUpdates != LoadoutUpdates.Automatic)
                 return summary;
 
             // The flag passes on as force, so a hotkey read can send even when reads don't update
@@ -336,7 +336,7 @@ public sealed partial class BuildViewModel : ObservableObject
         {
             (slot.Slot switch
             {
-                LoadoutSlot.Primary or LoadoutSlot.Secondary or LoadoutSlot.Sidearm or LoadoutSlot.Specialization => Weapons,
+                LoadoutSlot.Primary or LoadoutSlot.Secondary or LoadoutSlot.Sidearm or LoadoutSlot.Signature => Weapons,
                 LoadoutSlot.Skill1 or LoadoutSlot.Skill2 => Skills,
                 _ => Gear
             }).Add(new BuildSlotViewModel(slot));

@@ -27,7 +27,7 @@ public sealed class DropRowViewModel
     /// <summary>Relic or exotic get their own tone; anything else is "None".</summary>
     public string Tone => drops.Rarity switch
     {
-        ItemRarity.Relic => "Named",
+        ItemRarity.Named => "Named",
         ItemRarity.Exotic => "Exotic",
         _ => "None",
     };

@@ -42,10 +42,10 @@ public sealed class EventItemViewModel
         {
             GameEventKind.Xp => EventTone.Xp,
             GameEventKind.Key => EventTone.Key,
-            GameEventKind.Loot => EventTone.Loot,
+            GameEventKind.Resource => EventTone.Loot,
             GameEventKind.Banner => EventTone.Banner,
             GameEventKind.Goal => EventTone.Goal,
-            GameEventKind.Chat => EventTone.Chat,
+            GameEventKind.Received => EventTone.Chat,
             _ => EventTone.Item,
         };
     }
@@ -90,11 +90,11 @@ public sealed class EventItemViewModel
     {
         GameEventKind.Item => "Item",
         GameEventKind.Key => "Key",
-        GameEventKind.Loot => "Loot",
+        GameEventKind.Resource => "Loot",
         GameEventKind.Xp => "XP",
         GameEventKind.Goal => "Goal",
         GameEventKind.Banner => "Event",
-        GameEventKind.Chat => "Chat",
+        GameEventKind.Received => "Chat",
         _ => "",
     };
 
@@ -102,9 +102,9 @@ public sealed class EventItemViewModel
     {
         // Rarity is looked up only for non-junk items. Junk and every other kind stay at None, so
         // junk never shows as Named or Exotic.
-        var rarity = e.Kind == GameEventKind.Item && !e.Junk ? catalog.Rarity(e.Name) : ItemRarity.None;
+        var rarity = e.Kind == GameEventKind.Item && !e.Junk ? catalog.Rarity(e.Name) : ItemRarity.Unknown;
         // Only these kinds try a game icon. Xp, Banner and Goal always use the generic glyph.
-        var icon = e.Kind is GameEventKind.Item or GameEventKind.Key or GameEventKind.Loot or GameEventKind.Chat
+        var icon = e.Kind is GameEventKind.Item or GameEventKind.Key or GameEventKind.Resource or GameEventKind.Received
             ? LootIcons.For(e.Name) : null;
         switch (e.Kind)
         {
@@ -119,14 +119,14 @@ public sealed class EventItemViewModel
             case GameEventKind.Key:
                 return new EventItemViewModel(e.At, e.Kind, e.Describe(), title: e.Name, detail: "Key",
                     amount: "+" + (e.Amount ?? 1).ToString(), icon: icon);
-            case GameEventKind.Loot:
+            case GameEventKind.Resource:
                 return new EventItemViewModel(e.At, e.Kind, e.Describe(), title: e.Name, detail: "Loot",
                     amount: "+" + (e.Amount ?? 1).ToString(), icon: icon);
             case GameEventKind.Banner:
                 return new EventItemViewModel(e.At, e.Kind, e.Describe(), title: e.Name, detail: "Announcement");
             case GameEventKind.Goal:
                 return new EventItemViewModel(e.At, e.Kind, e.Describe(), title: e.Name, detail: "Objective");
-            case GameEventKind.Chat:
+            case GameEventKind.Received:
                 // The chat title is the whole described line rather than the name, so it matches
                 // Text.
                 return new EventItemViewModel(e.At, e.Kind, e.Describe(), title: e.Describe(), detail: "Chat", icon: icon);

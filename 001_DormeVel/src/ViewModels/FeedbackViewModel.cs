@@ -79,10 +79,10 @@ public sealed record FeedOption(FeedType Value, string Name, string Hint)
 {
     public static IReadOnlyList<FeedOption> All { get; } = new[]
     {
-        new FeedOption(FeedType.Region, "Announcements", "The big text across the top of the screen, like \"Moon Cultists Defeated\" or \"Watch Level Up\"."),
-        new FeedOption(FeedType.GoalMessage, "Activity rewards", "The list under an announcement when you finish an activity. The XP from it is counted."),
-        new FeedOption(FeedType.Item, "Pickups", "The messages on the left when you pick something up, get a key or earn XP for kills."),
-        new FeedOption(FeedType.Notification, "Chat", "Counts the \"… received …\" lines when items drop for you."),
+        new FeedOption(FeedType.Banner, "Announcements", "The big text across the top of the screen, like \"Moon Cultists Defeated\" or \"Watch Level Up\"."),
+        new FeedOption(FeedType.Rewards, "Activity rewards", "The list under an announcement when you finish an activity. The XP from it is counted."),
+        new FeedOption(FeedType.Notifications, "Pickups", "The messages on the left when you pick something up, get a key or earn XP for kills."),
+        new FeedOption(FeedType.Chat, "Chat", "Counts the \"… received …\" lines when items drop for you."),
     };
 
     /// <summary>

@@ -14,6 +14,4 @@ public enum HomeState
     Recap,
 }
 
-public enum EventTone { Item, Exotic, Named, Junk, Xp, Key, Loot, Banner, Goal, Chat }
-
 public enum SyncState { Local, Pending, Synced, Failed }

@@ -108,15 +108,15 @@ public sealed partial class LiveFeedViewModel : ObservableObject
                     break;
 
                 // Clamp a single line so a corrupt amount can't inflate the key count.
-                case GameEventKind.Currency:
+                case GameEventKind.Key:
                     // A missing amount counts as one key; an amount of 5000 adds only 1000, and
                     // the cast to int is always safe after the clamp.
                     Keys += (int)Math.Min(e.Amount ?? 1, 1000);
                     break;
                 case GameEventKind.Resource: Resources++; break;
                 // XP is a long and a missing amount adds nothing, unlike keys.
-                case GameEventKind.XpGain:   Xp += e.Amount ?? 0; break;
-                case GameEventKind.Event:    Events++; break;
+                case GameEventKind.Xp:   Xp += e.Amount ?? 0; break;
+                case GameEventKind.Banner:    Events++; break;
             }
         }
 

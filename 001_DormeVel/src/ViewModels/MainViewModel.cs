@@ -206,8 +206,8 @@ public sealed partial class MainViewModel : ObservableObject
         try
         {
             var update = await _updates.DownloadInBackgroundAsync(
-                skipping: ReadyUpdate?.Version,
-                onFound: found => _dispatcher.InvokeAsync(() =>
+                ready: ReadyUpdate?.Version,
+                downloading: found => _dispatcher.InvokeAsync(() =>
                     UpdateStatus = $"Downloading {found.Version}…"));
             if (_updates.Channel != channel)
             {
@@ -827,8 +827,8 @@ public sealed partial class MainViewModel : ObservableObject
     public string StatusLabel => IsRunning
         ? State switch
         {
-            TrackerState.Running => "Tracking",
-            TrackerState.WaitingForWindow => "Waiting for " + GameName,
+            TrackerState.Capturing => "Tracking",
+            TrackerState.WaitingForGame => "Waiting for " + GameName,
             TrackerState.Error => "Can't read the game",
             _ => "Starting…",
         }
@@ -844,10 +844,10 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty]
     public partial HomeState HomeState { get; private set; }
 
-    private void UpdateHomeState() => HomeState = IsRunning ? HomeState.Tracking
-        : Recap is not null ? HomeState.Ended
-        : IsGameRunning ? HomeState.GameOpen
-        : HomeState.WaitingForGame;
+    private void UpdateHomeState() => HomeState = IsRunning ? HomeState.Live
+        : Recap is not null ? HomeState.Recap
+        : IsGameRunning ? HomeState.Ready
+        : HomeState.Waiting;
 
     partial void OnIsGameRunningChanged(bool value)
     {
@@ -865,7 +865,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     public StatusTone StatusTone => State == TrackerState.Error ? StatusTone.Error
         : IsRunning
-            ? (State == TrackerState.Running ? StatusTone.Live : StatusTone.Warning)
+            ? (State == TrackerState.Capturing ? StatusTone.Live : StatusTone.Warning)
             : IsGameRunning
                 ? StatusTone.Ok
                 : StatusTone.Idle;
@@ -1171,7 +1171,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Feed areas produce events rather than a value, so they get no reading row.
         foreach (var region in Profile.Regions.Where(r => r.Kind != RegionValueKind.Feed))
         {
-            Readings.Add(new RegionReadingViewModel(region.Name, region.Kind == RegionValueKind.Percent));
+            Readings.Add(new RegionReadingViewModel(region.Name, region.Kind == RegionValueKind.Integer));
         }
 
         HasFeeds = Profile.Regions.Any(r => r.Kind == RegionValueKind.Feed);
@@ -1529,7 +1529,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         // Running means the game's window was found: the game counts as seen and any countdown to
         // the session ending is cancelled.
-        if (state == TrackerState.Running)
+        if (state == TrackerState.Capturing)
         {
             IsGameRunning = true;
             _gameSeen = true;
@@ -1537,7 +1537,7 @@ public sealed partial class MainViewModel : ObservableObject
             return;
         }
 
-        if (state == TrackerState.WaitingForWindow)
+        if (state == TrackerState.WaitingForGame)
         {
             IsGameRunning = false;
             // ??= keeps the time the window was first lost, so repeated WaitingForWindow reports

@@ -373,14 +373,14 @@ public sealed partial class RegionEditorViewModel : ObservableObject
 
             var text = reading.Text;
             PreviewEvents = null;
-            if (region.Kind == RegionValueKind.Number)
+            if (region.Kind == RegionValueKind.Integer)
             {
                 var number = reading.Number;
                 PreviewText = number is long n
                     ? $"{n:N0}   (shows \"{text}\")"
                     : text.Length == 0 ? "Nothing yet" : $"No number in \"{text}\"";
             }
-            else if (region is { Kind: RegionValueKind.Messages, Feed: { } feed })
+            else if (region is { Kind: RegionValueKind.Feed, Feed: { } feed })
             {
                 PreviewText = text.Length == 0 ? "Nothing yet (maybe there are no messages on screen right now)" : text;
                 // The lines are run through the same event parser as live reading, so a layout

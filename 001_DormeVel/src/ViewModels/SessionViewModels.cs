@@ -70,15 +70,15 @@ public sealed partial class SessionItemViewModel : ObservableObject
         // Keys are summed by Amount, with an event that has no amount counting as one, so a single
         // event can carry several keys; items and loot are counted per event instead.
         Add((int)events.Where(e => e.Kind == GameEventKind.Key).Sum(e => e.Amount ?? 1),  "key",         "keys");
-        Add(events.Count(e => e.Kind == GameEventKind.Loot),    "loot pickup", "loot pickups");
+        Add(events.Count(e => e.Kind == GameEventKind.Resource),    "loot pickup", "loot pickups");
 
         // XP events without an amount add nothing, and the XP part is left out entirely when the
         // total is zero.
-        var xp = events.Where(e => e.Kind == GameEventKind.XpAward).Sum(e => e.Amount ?? 0);
+        var xp = events.Where(e => e.Kind == GameEventKind.Xp).Sum(e => e.Amount ?? 0);
         if (xp > 0) parts.Add($"+{Format.Compact(xp)} XP from awards");
 
-        Add(events.Count(e => e.Kind == GameEventKind.ChatEvent),    "event",      "events");
-        Add(events.Count(e => e.Kind == GameEventKind.ChatDrop),     "chat drop",  "chat drops");
+        Add(events.Count(e => e.Kind == GameEventKind.Banner),    "event",      "events");
+        Add(events.Count(e => e.Kind == GameEventKind.Received),     "chat drop",  "chat drops");
         return string.Join(" · ", parts);
     }
 
@@ -102,7 +102,7 @@ public sealed partial class SessionItemViewModel : ObservableObject
             .ToArray();
         // Top few by size of change - this is what the run is about.
         var gainers = regions
-            .Where(r => r.Kind == Core.Regions.RegionValueKind.Number && r.Gained is { } g && g != 0)
+            .Where(r => r.Kind == Core.Regions.RegionValueKind.Integer && r.Gained is { } g && g != 0)
             .OrderByDescending(r => Math.Abs(r.Gained!.Value))
             .ToArray();
         // Only the two largest gainers are named; the rest collapse into "+N more". With five
@@ -145,7 +145,7 @@ public sealed partial class SessionItemViewModel : ObservableObject
 public sealed class RegionStatsViewModel(TrackingSession session, RegionSessionStats stats)
 {
     public string Name => stats.Name;
-    public bool IsNumber => stats.Kind == Core.Regions.RegionValueKind.Number;
+    public bool IsNumber => stats.Kind == Core.Regions.RegionValueKind.Integer;
     public bool HasChart => stats.Samples.Count >= 2;
 
     public string Gained => Format.Change(stats.Gained);

@@ -11,7 +11,7 @@ namespace DormeVel.ViewModels;
 /// One row in the Vendor list. The name and the price are the player's to type, so
 /// edits survive the screen changing and match by <see cref="VendorText.SameItem"/>.
 /// </summary>
-public sealed class VendorItemViewModel(VendorViewModel owner, VendorItem item, int frame) : ObservableObject
+public sealed partial class VendorItemViewModel(VendorViewModel owner, VendorItem item, int frame) : ObservableObject
 {
 	/// <summary>
 	/// Name votes from every sighting, starting with one for the first read.
@@ -54,7 +54,7 @@ public sealed class VendorItemViewModel(VendorViewModel owner, VendorItem item, 
 			VendorItemKind.Weapon => "Weapon",
 			VendorItemKind.Gear => "Gear",
 			VendorItemKind.Mod => "Mod",
-			VendorItemKind.Cache => Item.Name.EndsWith("Cache", StringComparison.OrdinalIgnoreCase) ? "Cache" : "Other",
+			VendorItemKind.Other => Item.Name.EndsWith("Cache", StringComparison.OrdinalIgnoreCase) ? "Cache" : "Other",
 			_ => "Item"
 		},
 

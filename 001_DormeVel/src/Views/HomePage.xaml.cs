@@ -62,7 +62,7 @@ public partial class HomePage
             delay += 80;
         }
         // The chart draws after the numbers so the eye reads the stats first.
-        RecapChart.PlayReveal(delay: 350);
+        RecapChart.PlayReveal(delayMs: 350);
     }
 
     private void OnFeedChanged(object? sender, NotifyCollectionChangedEventArgs e)
@@ -158,7 +158,7 @@ public partial class HomePage
         // The flash starts fully opaque and eases back to zero, which is the resting opacity it
         // has in the XAML.
         ExoticFlash.BeginAnimation(OpacityProperty,
-            Motion.FromTo(1, 0, 1400, easing: Motion.EaseInOut));
+            Motion.FromTo(1, 0, 1400, ease: Motion.EaseInOut));
     }
 
     private void OnShareBarLoaded(object sender, RoutedEventArgs e)
@@ -173,7 +173,7 @@ public partial class HomePage
             // The bar grows from zero to its own share after a 600 ms delay, once the recap
             // numbers have begun.
             bar.BeginAnimation(ScaleTransform.ScaleXProperty,
-                Motion.FromTo(0, share, 1000, delay: 600));
+                Motion.FromTo(0, share, 1000, delayMs: 600));
         }
     }
 
