@@ -1,0 +1,77 @@
+// Writes references.zip beside this file, the build reader's reference pack, through the reader's own
+// ReferencePack.Save: run `dotnet run 001_DormeVel/Assets/references.cs` after changing the list.
+// Each picture is a plain synthetic drawing (light shapes on black), distinct in outline so the
+// edge matcher tells the items of one slot apart.
+#:project ../../002_DormeVelCore/DormeVelCore.csproj
+#:property TargetFramework=net10.0-windows10.0.19041.0
+#:property EnableWindowsTargeting=true
+#:property PublishAot=false
+using DormeVel.Core.Loadouts;
+
+// A shape, in fractions of the picture: a rectangle or an ellipse filled with a gray level, drawn
+// in order over a black ground (a later shape paints over an earlier one).
+static Shape R(double x0, double y0, double x1, double y1, double v = 1) => new(false, x0, y0, x1, y1, v);
+static Shape E(double x0, double y0, double x1, double y1, double v = 1) => new(true, x0, y0, x1, y1, v);
+
+static GrayImage Draw(int width, int height, params Shape[] shapes)
+{
+    var pixels = new float[width * height];
+    for (var y = 0; y < height; y++)
+    for (var x = 0; x < width; x++)
+    {
+        double u = (x + 0.5) / width, v = (y + 0.5) / height;
+        foreach (var s in shapes)
+        {
+            var inside = s.Round
+                ? Math.Pow((u - (s.X0 + s.X1) / 2) / ((s.X1 - s.X0) / 2), 2) + Math.Pow((v - (s.Y0 + s.Y1) / 2) / ((s.Y1 - s.Y0) / 2), 2) <= 1
+                : u >= s.X0 && u < s.X1 && v >= s.Y0 && v < s.Y1;
+            if (inside)
+                pixels[y * width + x] = (float)s.Value;
+        }
+    }
+    return new GrayImage(width, height, pixels);
+}
+
+static ReferenceItem Weapon(string id, string name, string rarity, string weaponClass, params Shape[] shapes) =>
+    new(id, ReferenceKind.Weapon, [name], null, rarity, weaponClass, null,
+        Draw(weaponClass == "Pistol" ? 64 : 96, weaponClass == "Pistol" ? 44 : 40, shapes), [id]);
+
+static ReferenceItem Signature(string id, string name, params Shape[] shapes) =>
+    new(id, ReferenceKind.SignatureWeapon, [name], null, "exotic", "Signature", null, Draw(100, 50, shapes), [id]);
+
+static ReferenceItem Gear(string id, string name, string slot, string rarity, string family, params Shape[] shapes) =>
+    new(id, ReferenceKind.Gear, [name], slot, rarity, null, family, Draw(64, 64, shapes), [id]);
+
+static ReferenceItem Skill(string id, string name, string family, params Shape[] shapes) =>
+    new(id, ReferenceKind.Skill, [name], null, null, null, family, Draw(48, 48, shapes), [id]);
+
+ReferenceItem[] items =
+[
+    Weapon("harrow-ar", "Harrow AR", "high_end", "Rifle", R(0.02, 0.3, 0.98, 0.5), R(0.3, 0.5, 0.4, 0.9), R(0.75, 0.15, 0.85, 0.3, 0.6)),
+    Weapon("vesper-smg", "Vesper SMG", "high_end", "SMG", R(0.15, 0.2, 0.7, 0.55), R(0.45, 0.55, 0.58, 0.95), E(0.72, 0.25, 0.9, 0.5, 0.6)),
+    Weapon("kestrel-dmr", "Kestrel DMR", "named", "Marksman", R(0.0, 0.45, 1.0, 0.6), E(0.3, 0.05, 0.6, 0.4, 0.7), R(0.1, 0.6, 0.2, 0.95)),
+    Weapon("gloamfire", "Gloamfire", "exotic", "Rifle", E(0.05, 0.1, 0.45, 0.9), R(0.45, 0.4, 0.95, 0.6), E(0.6, 0.1, 0.7, 0.35, 0.5)),
+    Weapon("tern-p9", "Tern P9", "high_end", "Pistol", R(0.1, 0.15, 0.9, 0.45), R(0.15, 0.45, 0.4, 0.95)),
+    Weapon("emberjaw", "Emberjaw", "exotic", "Pistol", R(0.35, 0.2, 0.95, 0.4), E(0.1, 0.1, 0.5, 0.7, 0.7), R(0.2, 0.6, 0.35, 0.95)),
+    Signature("arc-lance", "Arc Lance (Breacher)", R(0.05, 0.4, 0.95, 0.6), E(0.7, 0.1, 0.95, 0.9, 0.6)),
+    Signature("flare-mortar", "Flare Mortar (Path Finder)", E(0.1, 0.1, 0.5, 0.9), R(0.5, 0.2, 0.9, 0.4), R(0.5, 0.6, 0.9, 0.8)),
+    Gear("calder-mask", "Calder Respirator", "mask", "high_end", "Calder", E(0.15, 0.1, 0.85, 0.9), E(0.3, 0.35, 0.45, 0.5, 0), E(0.55, 0.35, 0.7, 0.5, 0)),
+    Gear("whisperveil", "Whisperveil", "mask", "named", "Calder", R(0.2, 0.1, 0.8, 0.9), R(0.2, 0.45, 0.8, 0.55, 0)),
+    Gear("ironbark-pack", "Ironbark Pack", "backpack", "gearset", "Ironbark", R(0.2, 0.15, 0.8, 0.9), R(0.35, 0.05, 0.65, 0.15, 0.6)),
+    Gear("ironbark-vest", "Ironbark Vest", "chest", "gearset", "Ironbark", R(0.1, 0.1, 0.9, 0.9), E(0.35, 0.0, 0.65, 0.3, 0)),
+    Gear("sunder-plate", "Sunder Plate", "chest", "exotic", "Sunder", E(0.1, 0.1, 0.9, 0.9), R(0.45, 0.1, 0.55, 0.9, 0.4)),
+    Gear("ironbark-gloves", "Ironbark Gloves", "gloves", "gearset", "Ironbark", R(0.15, 0.4, 0.45, 0.9), R(0.55, 0.4, 0.85, 0.9), R(0.15, 0.1, 0.85, 0.4, 0.5)),
+    Gear("norrow-holster", "Norrow Holster", "holster", "high_end", "Norrow", R(0.3, 0.1, 0.7, 0.9), E(0.2, 0.6, 0.8, 0.9, 0.6)),
+    Gear("norrow-kneepads", "Norrow Kneepads", "kneepads", "high_end", "Norrow", E(0.1, 0.2, 0.45, 0.8), E(0.55, 0.2, 0.9, 0.8)),
+    Skill("striker-drone", "Striker Drone", "Drone", E(0.2, 0.3, 0.8, 0.7), R(0.05, 0.2, 0.3, 0.3), R(0.7, 0.2, 0.95, 0.3)),
+    Skill("mender-drone", "Mender Drone", "Drone", E(0.2, 0.3, 0.8, 0.7), R(0.05, 0.2, 0.3, 0.3), R(0.7, 0.2, 0.95, 0.3), R(0.45, 0.4, 0.55, 0.6, 0)),
+    Skill("assault-turret", "Assault Turret", "Turret", R(0.25, 0.5, 0.75, 0.95), R(0.45, 0.1, 0.55, 0.5)),
+    Skill("scanner-pulse", "Scanner Pulse", "Pulse", E(0.1, 0.1, 0.9, 0.9), E(0.3, 0.3, 0.7, 0.7, 0)),
+];
+
+var path = Path.Combine((string)AppContext.GetData("EntryPointFileDirectoryPath")!, "references.zip");
+using (var zip = File.Create(path))
+    ReferencePack.Save(items, zip);
+Console.WriteLine($"{items.Length} items -> {path}");
+
+record Shape(bool Round, double X0, double Y0, double X1, double Y1, double Value);

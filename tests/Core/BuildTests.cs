@@ -1,0 +1,142 @@
+using System.Net;
+using System.Text;
+using DormeVel.Core.Imaging;
+using DormeVel.Core.Loadouts;
+using DormeVel.Services;
+
+namespace DormeVel.Tests.Core;
+
+public class BuildTests
+{
+    private static readonly (byte R, byte G, byte B) HighEnd = (230, 160, 40), GearSet = (40, 220, 120), Exotic = (230, 90, 40);
+
+    /// <summary>What the frame shows in each tile: a pack item and the tile outline's colour (none for the signature and skills).</summary>
+    private static readonly Dictionary<LoadoutSlot, (string Id, (byte, byte, byte)? Outline)> Shown = new()
+    {
+        [LoadoutSlot.Signature] = ("arc-lance", null),
+        [LoadoutSlot.Primary] = ("harrow-ar", HighEnd),
+        [LoadoutSlot.Secondary] = ("gloamfire", Exotic),
+        [LoadoutSlot.Sidearm] = ("tern-p9", HighEnd),
+        [LoadoutSlot.Mask] = ("whisperveil", HighEnd),
+        [LoadoutSlot.Backpack] = ("ironbark-pack", GearSet),
+        [LoadoutSlot.Chest] = ("sunder-plate", Exotic),
+        [LoadoutSlot.Gloves] = ("ironbark-gloves", GearSet),
+        [LoadoutSlot.Holster] = ("norrow-holster", HighEnd),
+        [LoadoutSlot.Kneepads] = ("norrow-kneepads", HighEnd),
+        [LoadoutSlot.Skill1] = ("striker-drone", null),
+        [LoadoutSlot.Skill2] = ("scanner-pulse", null),
+    };
+
+    private static Stream Pack() =>
+        typeof(LoadoutUpdates).Assembly.GetManifestResourceStream("DormeVel.Loadout.references.zip")!;
+
+    [Fact]
+    public async Task Inventory_frame_is_read_with_the_apps_pack_and_sent_to_the_site()
+    {
+        var pack = ReferencePack.Load(Pack());
+        Assert.Equal(ItemRarity.Exotic, ItemCatalog.Load(Pack()).Rarity("Gloamfire"));
+
+        var frame = BgraImage.Create(1920, 1080);
+        foreach (var tile in InventoryLayout.Tiles)
+        {
+            var (id, outline) = Shown[tile.Slot];
+            if (outline is { } c)
+                Fill(frame, (int)tile.Tile.X, (int)tile.Tile.Y, 12, (int)tile.Tile.Height, _ => c);
+            var image = pack.Items.Single(i => i.Id == id).Image;
+            var p = tile.Picture;
+            var s = 0.8 * Math.Min(p.Width / image.Width, p.Height / image.Height);
+            int w = (int)(image.Width * s), h = (int)(image.Height * s);
+            Fill(frame, (int)(p.X + (p.Width - w) / 2), (int)(p.Y + (p.Height - h) / 2), w, h, xy =>
+            {
+                var v = (byte)(255 * image.Pixels[(int)(xy.Y / s) * image.Width + (int)(xy.X / s)]);
+                return (v, v, v);
+            });
+        }
+
+        var reading = new LoadoutReader(pack).Read(frame, InventoryLayout.Create(1, 0, 0));
+        Assert.Equal(
+            ["Signature=Arc Lance (Breacher)", "Primary=Harrow AR", "Secondary=Gloamfire", "Sidearm=Tern P9", "Mask=Whisperveil",
+             "Backpack=Ironbark Pack", "Chest=Sunder Plate", "Gloves=Ironbark Gloves", "Holster=Norrow Holster",
+             "Kneepads=Norrow Kneepads", "Skill1=Drone", "Skill2=Pulse"],
+            reading.Slots.Select(r => $"{r.Slot}={r.Best?.Name}{(r.IsSure ? "" : "?")}"));
+
+        var handler = new Site(request => request.RequestUri!.AbsolutePath == "/loadout/scan"
+            ? """{"plannerUrl":"https://ixvizo.gg/planner/b1","unresolved":[],"review":[{"slot":"mask","item":{"slug":"whisperveil","name":"Whisperveil"},"alternatives":[]}]}"""
+            : """{"changed":true,"version":7,"plannerUrl":null,"unresolved":[],"review":[],"twitchLinked":true,"liveOnTwitch":false}""");
+        var api = new BuildApiClient(new HttpClient(handler) { BaseAddress = new Uri("https://ixvizo.gg/") });
+        var request = BuildRequest.FromReading(reading);
+
+        var preview = await api.PreviewAsync(request, "tok");
+        var update = await api.UpdateLoadoutAsync(request, "tok");
+
+        Assert.Equal(new Uri("https://ixvizo.gg/planner/b1"), preview.PlannerUrl);
+        Assert.Equal("Whisperveil", preview.Review.Single().Item.Name);
+        Assert.Equal((true, 7L, false), (update.Changed, update.Version, update.LiveOnTwitch));
+        var body = """
+            {"weapons":[{"slot":"primary","item":"harrow-ar"},{"slot":"secondary","item":"gloamfire"},{"slot":"sidearm","item":"tern-p9"}],
+            "gear":[{"slot":"mask","item":"whisperveil"},{"slot":"backpack","item":"ironbark-pack"},{"slot":"chest","item":"sunder-plate"},
+            {"slot":"gloves","item":"ironbark-gloves"},{"slot":"holster","item":"norrow-holster"},{"slot":"kneepads","item":"norrow-kneepads"}],
+            "skills":[{"name":"Striker Drone","sure":false,"alternatives":["Mender Drone"]},"Scanner Pulse"]
+            """.ReplaceLineEndings("");
+        Assert.Equal(
+            [("POST https://ixvizo.gg/loadout/scan", "Bearer tok", body + "}"),
+             ("POST https://ixvizo.gg/loadout/score", "Bearer tok", body + ""","specialization":"breacher"}""")],
+            handler.Sent);
+    }
+
+    [Theory]
+    [InlineData(230, 160, 40, TileRarity.HighEnd)]
+    [InlineData(40, 220, 120, TileRarity.GearSet)]
+    [InlineData(230, 90, 40, TileRarity.Exotic)]
+    [InlineData(120, 60, 230, TileRarity.Other)]
+    [InlineData(160, 230, 40, TileRarity.Unknown)] // a hue between the bands
+    [InlineData(100, 60, 40, TileRarity.Unknown)] // too dark
+    [InlineData(200, 190, 180, TileRarity.Unknown)] // washed out
+    public void Outline_hue_gives_the_tile_rarity(double r, double g, double b, TileRarity rarity) =>
+        Assert.Equal(rarity, LoadoutReader.Classify(r, g, b));
+
+    [Theory]
+    [InlineData("Rifle (Sharp Shooter)", "sharp-shooter")]
+    [InlineData("Arc Lance ( Breacher ) ", "breacher")]
+    [InlineData("Rifle (X-1)", null)]
+    [InlineData("Rifle (Breacher) Mk", null)]
+    public void Specialization_is_the_trailing_qualifier(string weapon, string? specialization) =>
+        Assert.Equal(specialization, BuildRequest.SpecializationOf(weapon));
+
+    [Theory]
+    [InlineData(401, "", "invalid_token", true, false)]
+    [InlineData(404, "", "not_available", false, true)]
+    [InlineData(500, """{"error":"db_down","error_description":"later"}""", "db_down", false, false)]
+    [InlineData(502, "<html>", "http_502", false, false)]
+    public async Task Site_refusals_map_to_what_the_player_is_told(int status, string answer, string error, bool unauthorized, bool notAvailable)
+    {
+        var api = new BuildApiClient(new HttpClient(new Site(_ => answer, (HttpStatusCode)status)) { BaseAddress = new Uri("https://ixvizo.gg/") });
+
+        var ex = await Assert.ThrowsAsync<BuildApiException>(() => api.PreviewAsync(new BuildRequest([], [], []), "tok"));
+
+        Assert.Equal((error, unauthorized, notAvailable), (ex.Error, ex.IsUnauthorized, ex.IsNotAvailable));
+    }
+
+    private static void Fill(BgraImage frame, int x0, int y0, int w, int h, Func<(int X, int Y), (byte R, byte G, byte B)> color)
+    {
+        for (var y = 0; y < h; y++)
+        for (var x = 0; x < w; x++)
+        {
+            var (r, g, b) = color((x, y));
+            var i = (y0 + y) * frame.Stride + (x0 + x) * 4;
+            (frame.Pixels[i], frame.Pixels[i + 1], frame.Pixels[i + 2], frame.Pixels[i + 3]) = (b, g, r, 255);
+        }
+    }
+
+    /// <summary>The site: answers every request with one status and the body <c>answer</c> gives, and keeps what was sent.</summary>
+    private sealed class Site(Func<HttpRequestMessage, string> answer, HttpStatusCode status = HttpStatusCode.OK) : HttpMessageHandler
+    {
+        public List<(string, string, string)> Sent { get; } = [];
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Sent.Add(($"{request.Method} {request.RequestUri}", request.Headers.Authorization!.ToString(), await request.Content!.ReadAsStringAsync(cancellationToken)));
+            return new(status) { Content = new StringContent(answer(request), Encoding.UTF8, "application/json") };
+        }
+    }
+}
