@@ -1,4 +1,5 @@
 using DormeVel.Core.Events;
+using DormeVel.Core.Loadouts;
 using DormeVel.Core.Regions;
 using DormeVel.Core.Sessions;
 
@@ -56,6 +57,24 @@ public sealed class SessionStoreTests : IDisposable
 
         Assert.Equal([sessions[4].Id, sessions[3].Id, sessions[2].Id], kept.Select(s => s.Id));
         Assert.Equal([sessions[4].Id, sessions[3].Id, sessions[2].Id, active.Id], Store.LoadAll().Select(s => s.Id));
+    }
+
+    [Fact]
+    public void Stats_over_the_stored_runs_total_them_rank_only_runs_of_ten_minutes_and_list_drops()
+    {
+        static RegionSessionStats Xp(long gained) => new("XP", RegionValueKind.Integer, 0, gained, 0, gained, 1, [], Gained: gained);
+        var carbine = new SessionEvent(60, GameEventKind.Item, "Harbor Carbine");
+        var thirtyMinutes = Session(0) with { Regions = [Xp(3000)], Events = [carbine, new SessionEvent(90, GameEventKind.Item, "Scrap", Junk: true)] };
+        // The faster rate, but five minutes is too short to hold the record.
+        var fiveMinutes = Session(1) with { EndedAt = Noon.AddHours(1).AddMinutes(5), Regions = [Xp(2000)], Events = [carbine] };
+        Store.Save(thirtyMinutes);
+        Store.Save(fiveMinutes);
+
+        var stats = SessionStats.From(Store.LoadAll(), new ItemCatalog([("Harbor Carbine", ItemRarity.Named)]));
+
+        Assert.Equal((2, TimeSpan.FromMinutes(35), 5000L, 3, 1, 2), (stats.Sessions, stats.Time, stats.Gained!.Value, stats.Items, stats.Junk, stats.Named));
+        Assert.Equal((thirtyMinutes.Id, 6000.0), (stats.BestRate!.SessionId, stats.BestRate.PerHour));
+        Assert.Equal([("Harbor Carbine", ItemRarity.Named, 2)], stats.Drops.Select(d => (d.Name, d.Rarity, d.Count)));
     }
 
     [Theory]
