@@ -29,4 +29,13 @@ public class RegionProfileTests
             directory.Delete(true);
         }
     }
+
+    [Fact]
+    public void The_shipped_setup_loads_with_its_xp_and_every_feed()
+    {
+        var preset = RegionProfile.Load(DormeVel.Services.AppPaths.DefaultRegionsFile);
+
+        Assert.Contains(preset.Regions, r => r is { Name: "XP", Kind: RegionValueKind.Integer, Fraction: true });
+        Assert.Equal(Enum.GetValues<FeedType>().Cast<FeedType?>(), preset.Regions.Where(r => r.Kind == RegionValueKind.Feed).Select(r => r.Feed).Order());
+    }
 }

@@ -55,6 +55,9 @@ public sealed record AppSettings
     /// <summary>Whether the sign-in card has been answered, either way.</summary>
     public bool SignInAnswered { get; init; }
 
+    /// <summary>How the stream overlay page lays itself out; null until the page has sent one.</summary>
+    public StreamOverlayLook? StreamOverlayLook { get; init; }
+
     public OverlayPosition OverlayPosition { get; init; } = OverlayPosition.TopRight;
 
     /// <summary>The in-game overlay's size as a factor: 1 is as designed.</summary>

@@ -1,3 +1,4 @@
+using System.IO;
 using DormeVel.Core.Events;
 using DormeVel.Core.Imaging;
 using DormeVel.Core.Regions;

@@ -427,6 +427,48 @@ public sealed partial class BuildViewModel : ObservableObject
     }
 
     /// <summary>
+    /// Sends the shown build to the player's active loadout. Unless forced, a build already sent
+    /// for this sign-in isn't sent again. Returns the sentence for the read's summary, or null when
+    /// nothing was sent.
+    /// </summary>
+    private async Task<string?> SendLoadoutAsync(bool force)
+    {
+        var request = _shown;
+        if (request is not { IsEmpty: false })
+            return null;
+        var token = main.Account.Token;
+        if (token is null)
+            return ShowLoadout("Sign in to update your active loadout.", true);
+        var json = request.ToLoadoutJson();
+        if (!force && _sent is { } sent && sent.Json == json && sent.Account == main.Account.SignInId)
+            return null;
+
+        try
+        {
+            var update = await main.Account.BuildApi.UpdateLoadoutAsync(request, token);
+            _sent = (main.Account.SignInId, json);
+            _loadoutUrl = update.PlannerUrl;
+            CanOpenLoadout = update.PlannerUrl is not null;
+            IsLiveOnTwitch = update.LiveOnTwitch;
+            // The site names slots by their keys; the player reads them as words.
+            var unresolved = update.Unresolved.Select(SlotName).ToList();
+            var review = update.Review.Select(r => SlotName(r.Slot)).ToList();
+            LoadoutCheck = unresolved.Count > 0 ? $"Not recognised on the site: your {JoinWords(unresolved)}."
+                : review.Count > 0 ? $"Worth a check on the site: your {JoinWords(review)}."
+                : null;
+            OnPropertyChanged(nameof(ShowsUpdateLoadout));
+            AppLog.Info($"Active loadout sent, version {update.Version}, {(update.Changed ? "changed" : "unchanged")}");
+            return ShowLoadout(!update.Changed ? "Your active loadout already matches this build."
+                : update.LiveOnTwitch ? "Active loadout updated, and shown on your stream."
+                : "Active loadout updated.", false);
+        }
+        catch (Exception ex) when (ex is BuildApiException or HttpRequestException or TaskCanceledException)
+        {
+            return ShowLoadout(SiteError(ex, token, "Couldn't update your active loadout"), true);
+        }
+    }
+
+    /// <summary>
     /// Opens the sent loadout on the site.
     /// </summary>
     [RelayCommand]
