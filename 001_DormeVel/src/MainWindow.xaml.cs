@@ -55,6 +55,13 @@ public partial class MainWindow : Window
         {
             view = page switch
             {
+                AppPage.Regions => new RegionsPage { DataContext = _viewModel.RegionEditor },
+                AppPage.Sessions => new SessionsPage { DataContext = _viewModel.Sessions },
+                AppPage.Build => new BuildPage { DataContext = _viewModel.Build },
+                AppPage.Vendor => new VendorPage { DataContext = _viewModel.Vendor },
+                AppPage.Rolls => new RollsPage { DataContext = _viewModel.Rolls },
+                AppPage.Settings => new SettingsPage { DataContext = _viewModel.SettingsPage },
+                AppPage.Feedback => new FeedbackPage { DataContext = _viewModel.Feedback },
                 _ => new HomePage { DataContext = _viewModel },
             };
             _pages[page] = view;
