@@ -14,19 +14,10 @@ public static class VendorAttributes
         // distance threshold would let them match many short names.
         if (wanted.Length < 3) return null;
 
-        string? best = null;
-        var bestScore = int.MaxValue;
-
-        foreach (var name in VendorCatalog.Default.AttributeNames)
-        {
-            var score = VendorText.Distance(wanted, VendorText.Normalize(name));
-            if (score < bestScore) (best, bestScore) = (name, score);
-        }
-
         // Allowed misreads grow with label length: one edit up to 11 normalised characters, then
         // one more per six, so a 12-character label tolerates 2. The closest name wins, and on a
         // tie the earlier catalogue name is kept.
-        if (best is not null && bestScore <= Math.Max(1, wanted.Length / 6)) return best;
+        if (VendorCatalog.Closest(read, VendorCatalog.Default.AttributeNames) is { } best) return best;
 
         // not an attribute the catalogue knows - kept only when it reads like a bonus name.
         return LooksLikeALabel(read) ? read : null;

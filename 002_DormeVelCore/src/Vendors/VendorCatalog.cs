@@ -91,9 +91,10 @@ public sealed class VendorCatalog
 
     /// <summary>
     /// The name closest to the read by edit distance over letters and digits; the earlier on a tie. Reads under
-    /// three characters match nothing; one edit is allowed up to 11 characters, then one more per six.
+    /// three characters match nothing; one edit is allowed up to 11 characters, then one more per six. The
+    /// attribute labels (<see cref="VendorAttributes.Name"/>) are matched by the same rule.
     /// </summary>
-    private static string? Closest(string read, IEnumerable<string> names)
+    internal static string? Closest(string read, IEnumerable<string> names)
     {
         var wanted = VendorText.Normalize(read);
         if (wanted.Length < 3) return null;
