@@ -30,6 +30,14 @@ public class EventParserTests
     }
 
     [Fact]
+    public void A_wrapped_award_amount_joins_its_reason()
+    {
+        var parsed = EventParser.ParseLines(FeedType.Notifications, ["2x Bounty complete", "+ 100"]).Single();
+
+        Assert.Equal((GameEventKind.Xp, "2x Bounty complete", 100L), (parsed.Kind, parsed.Name, parsed.Amount));
+    }
+
+    [Fact]
     public void Similarity_counts_edits_against_the_longer_text()
     {
         Assert.Equal(3, TextSimilarity.Distance("kitten", "sitting"));

@@ -316,15 +316,14 @@ public sealed partial class BuildViewModel : ObservableObject
             + string.Join("; ", reading.Slots.Select(s => $"{s.Slot}={s.Best?.Name ?? "-"} {s.Best?.Score:0.00}{(s.IsSure ? "" : "?")}")));
         ReadAtText = $"Read at {reading.ReadAt:HH:mm} from {source}";
 
-        // For example, 9 of 12 sure reads "9 of 12 slots recognised for sure". The read still
-        // counts as sure here when only some slots are recognised.
+        // For example, 9 of 12 sure reads "9 of 12 slots recognised for sure". The read counts
+        // as sure when at least one slot is recognised for sure.
         var summary = sure == reading.Slots.Count
             ? "Every slot recognised."
             : $"{sure} of {reading.Slots.Count} slots recognised for sure; the others show what they might be.";
         ShowStatus(summary, false);
-        // Returns true for any recognised screen, even one with no sure slots, so the caller's
-        // send check passes.
-        return (summary, true);
+        // A screen with no sure slot returns false, so the caller never sends it.
+        return (summary, sure > 0);
     }
 
     private void Show(LoadoutReading reading)

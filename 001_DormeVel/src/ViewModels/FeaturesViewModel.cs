@@ -24,11 +24,16 @@ public sealed class FeatureViewModel(MainViewModel main, AppModule module) : Obs
 {
     public AppModule Module => module;
 
-    /// <summary>The player's choice; setting it saves it through <see cref="MainViewModel.SetModule"/>.</summary>
+    /// <summary>The player's choice; setting it saves it through <see cref="MainViewModel.SetModule"/>,
+    /// then refreshes the row, since the running set (and so Changed) may stay as it was.</summary>
     public bool IsChosen
     {
         get => main.Modules.IsChosen(module);
-        set => main.SetModule(module, value, "settings");
+        set
+        {
+            main.SetModule(module, value, "settings");
+            Refresh();
+        }
     }
 
     /// <summary>Chosen, released and with what it needs running.</summary>

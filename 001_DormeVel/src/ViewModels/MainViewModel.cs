@@ -963,6 +963,7 @@ public sealed partial class MainViewModel : ObservableObject
     private void OpenSession(SessionItemViewModel item)
     {
         Sessions.Select(item);
+        Sessions.ShowAll = false;
         Page = AppPage.Sessions;
     }
 
@@ -1069,7 +1070,12 @@ public sealed partial class MainViewModel : ObservableObject
 
         AppLog.Info($"Session {resumable.Id} was paused too long ago to carry on: it's finished");
         Sessions.ActiveSessionId = null;
-        Sessions.OnSessionFinished(resumable);
+        // Listed only when the save worked, as FinishSession does, so the list matches the disk.
+        if (TrySave(resumable))
+        {
+            Sessions.OnSessionFinished(resumable);
+        }
+
         return null;
     }
 
