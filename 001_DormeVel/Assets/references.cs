@@ -2,6 +2,8 @@
 // ReferencePack.Save: run `dotnet run 001_DormeVel/Assets/references.cs` after changing the list.
 // Each picture is a plain synthetic drawing (light shapes on black), distinct in outline so the
 // edge matcher tells the items of one slot apart.
+// The weapons and gear are the vendor catalogue's (002_DormeVelCore/src/Vendors/catalog.json), with its
+// rarities (high_end where it gives none); the signature weapons and skills are the pack's own.
 #:project ../../002_DormeVelCore/DormeVelCore.csproj
 #:property TargetFramework=net10.0-windows10.0.19041.0
 #:property EnableWindowsTargeting=true
@@ -47,22 +49,27 @@ static ReferenceItem Skill(string id, string name, string family, params Shape[]
 
 ReferenceItem[] items =
 [
-    Weapon("harrow-ar", "Harrow AR", "high_end", "Rifle", R(0.02, 0.3, 0.98, 0.5), R(0.3, 0.5, 0.4, 0.9), R(0.75, 0.15, 0.85, 0.3, 0.6)),
-    Weapon("vesper-smg", "Vesper SMG", "high_end", "SMG", R(0.15, 0.2, 0.7, 0.55), R(0.45, 0.55, 0.58, 0.95), E(0.72, 0.25, 0.9, 0.5, 0.6)),
-    Weapon("kestrel-dmr", "Kestrel DMR", "named", "Marksman", R(0.0, 0.45, 1.0, 0.6), E(0.3, 0.05, 0.6, 0.4, 0.7), R(0.1, 0.6, 0.2, 0.95)),
-    Weapon("gloamfire", "Gloamfire", "exotic", "Rifle", E(0.05, 0.1, 0.45, 0.9), R(0.45, 0.4, 0.95, 0.6), E(0.6, 0.1, 0.7, 0.35, 0.5)),
-    Weapon("tern-p9", "Tern P9", "high_end", "Pistol", R(0.1, 0.15, 0.9, 0.45), R(0.15, 0.45, 0.4, 0.95)),
-    Weapon("emberjaw", "Emberjaw", "exotic", "Pistol", R(0.35, 0.2, 0.95, 0.4), E(0.1, 0.1, 0.5, 0.7, 0.7), R(0.2, 0.6, 0.35, 0.95)),
+    Weapon("harbor-carbine", "Harbor Carbine", "high_end", "Rifle", R(0.02, 0.3, 0.98, 0.5), R(0.3, 0.5, 0.4, 0.9), R(0.75, 0.15, 0.85, 0.3, 0.6)),
+    Weapon("kestrel-smg", "Kestrel SMG", "high_end", "SMG", R(0.15, 0.2, 0.7, 0.55), R(0.45, 0.55, 0.58, 0.95), E(0.72, 0.25, 0.9, 0.5, 0.6)),
+    Weapon("longview-rifle", "Longview Rifle", "high_end", "Marksman", R(0.0, 0.45, 1.0, 0.6), E(0.3, 0.05, 0.6, 0.4, 0.7), R(0.1, 0.6, 0.2, 0.95)),
+    Weapon("ironside-shotgun", "Ironside Shotgun", "high_end", "Shotgun", E(0.0, 0.25, 0.3, 0.85), R(0.25, 0.3, 1.0, 0.45), R(0.4, 0.45, 0.7, 0.6, 0.6)),
+    Weapon("mule-lmg", "Mule LMG", "high_end", "LMG", R(0.0, 0.25, 0.95, 0.5), E(0.3, 0.45, 0.6, 1.0, 0.7), R(0.45, 0.05, 0.6, 0.25, 0.6)),
+    Weapon("warden-pistol", "Warden Pistol", "high_end", "Pistol", R(0.1, 0.15, 0.9, 0.45), R(0.15, 0.45, 0.4, 0.95)),
+    Weapon("old-faithful", "Old Faithful", "named", "Pistol", R(0.35, 0.2, 0.95, 0.4), E(0.1, 0.1, 0.5, 0.7, 0.7), R(0.2, 0.6, 0.35, 0.95)),
+    Weapon("quiet-storm", "Quiet Storm", "named", "SMG", R(0.1, 0.25, 0.55, 0.6), R(0.5, 0.35, 1.0, 0.5, 0.7), R(0.2, 0.6, 0.3, 0.95), R(0.4, 0.6, 0.48, 1.0)),
+    Weapon("seven-suns", "Seven Suns", "exotic", "Rifle", E(0.05, 0.1, 0.45, 0.9), R(0.45, 0.4, 0.95, 0.6), E(0.6, 0.1, 0.7, 0.35, 0.5)),
     Signature("arc-lance", "Arc Lance (Breacher)", R(0.05, 0.4, 0.95, 0.6), E(0.7, 0.1, 0.95, 0.9, 0.6)),
     Signature("flare-mortar", "Flare Mortar (Path Finder)", E(0.1, 0.1, 0.5, 0.9), R(0.5, 0.2, 0.9, 0.4), R(0.5, 0.6, 0.9, 0.8)),
-    Gear("calder-mask", "Calder Respirator", "mask", "high_end", "Calder", E(0.15, 0.1, 0.85, 0.9), E(0.3, 0.35, 0.45, 0.5, 0), E(0.55, 0.35, 0.7, 0.5, 0)),
-    Gear("whisperveil", "Whisperveil", "mask", "named", "Calder", R(0.2, 0.1, 0.8, 0.9), R(0.2, 0.45, 0.8, 0.55, 0)),
-    Gear("ironbark-pack", "Ironbark Pack", "backpack", "gearset", "Ironbark", R(0.2, 0.15, 0.8, 0.9), R(0.35, 0.05, 0.65, 0.15, 0.6)),
-    Gear("ironbark-vest", "Ironbark Vest", "chest", "gearset", "Ironbark", R(0.1, 0.1, 0.9, 0.9), E(0.35, 0.0, 0.65, 0.3, 0)),
-    Gear("sunder-plate", "Sunder Plate", "chest", "exotic", "Sunder", E(0.1, 0.1, 0.9, 0.9), R(0.45, 0.1, 0.55, 0.9, 0.4)),
-    Gear("ironbark-gloves", "Ironbark Gloves", "gloves", "gearset", "Ironbark", R(0.15, 0.4, 0.45, 0.9), R(0.55, 0.4, 0.85, 0.9), R(0.15, 0.1, 0.85, 0.4, 0.5)),
-    Gear("norrow-holster", "Norrow Holster", "holster", "high_end", "Norrow", R(0.3, 0.1, 0.7, 0.9), E(0.2, 0.6, 0.8, 0.9, 0.6)),
-    Gear("norrow-kneepads", "Norrow Kneepads", "kneepads", "high_end", "Norrow", E(0.1, 0.2, 0.45, 0.8), E(0.55, 0.2, 0.9, 0.8)),
+    Gear("field-mask", "Field Mask", "mask", "high_end", "Alps Summit Armament", E(0.15, 0.1, 0.85, 0.9), E(0.3, 0.35, 0.45, 0.5, 0), E(0.55, 0.35, 0.7, 0.5, 0)),
+    Gear("patrol-backpack", "Patrol Backpack", "backpack", "high_end", "Badger Tuff", R(0.2, 0.15, 0.8, 0.9), R(0.35, 0.05, 0.65, 0.15, 0.6)),
+    Gear("plate-carrier", "Plate Carrier", "chest", "high_end", "Belstone Armory", R(0.1, 0.1, 0.9, 0.9), E(0.35, 0.0, 0.65, 0.3, 0)),
+    Gear("work-gloves", "Work Gloves", "gloves", "high_end", "Brazos de Arcabuz", R(0.15, 0.4, 0.45, 0.9), R(0.55, 0.4, 0.85, 0.9), R(0.15, 0.1, 0.85, 0.4, 0.5)),
+    Gear("drop-holster", "Drop Holster", "holster", "high_end", "Empress International", R(0.3, 0.1, 0.7, 0.9), E(0.2, 0.6, 0.8, 0.9, 0.6)),
+    Gear("knee-guards", "Knee Guards", "kneepads", "high_end", "Fenris Group AB", E(0.1, 0.2, 0.45, 0.8), E(0.55, 0.2, 0.9, 0.8)),
+    Gear("night-watch", "Night Watch", "mask", "named", "Gila Guard", R(0.2, 0.1, 0.8, 0.9), R(0.2, 0.45, 0.8, 0.55, 0)),
+    Gear("stone-wall", "Stone Wall", "backpack", "named", "Grupo Sombra S.A.", R(0.05, 0.3, 0.95, 0.85), R(0.05, 0.5, 0.95, 0.6, 0.5)),
+    Gear("long-road", "Long Road", "kneepads", "named", "Petrov Defense Group", R(0.15, 0.05, 0.4, 0.95), R(0.6, 0.05, 0.85, 0.95), E(0.15, 0.35, 0.4, 0.6, 0.5), E(0.6, 0.35, 0.85, 0.6, 0.5)),
+    Gear("glass-heart", "Glass Heart", "chest", "exotic", "Providence Defense", E(0.1, 0.1, 0.9, 0.9), R(0.45, 0.1, 0.55, 0.9, 0.4)),
     Skill("striker-drone", "Striker Drone", "Drone", E(0.2, 0.3, 0.8, 0.7), R(0.05, 0.2, 0.3, 0.3), R(0.7, 0.2, 0.95, 0.3)),
     Skill("mender-drone", "Mender Drone", "Drone", E(0.2, 0.3, 0.8, 0.7), R(0.05, 0.2, 0.3, 0.3), R(0.7, 0.2, 0.95, 0.3), R(0.45, 0.4, 0.55, 0.6, 0)),
     Skill("assault-turret", "Assault Turret", "Turret", R(0.25, 0.5, 0.75, 0.95), R(0.45, 0.1, 0.55, 0.5)),

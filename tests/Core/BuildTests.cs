@@ -8,33 +8,32 @@ namespace DormeVel.Tests.Core;
 
 public class BuildTests
 {
-    private static readonly (byte R, byte G, byte B) HighEnd = (230, 160, 40), GearSet = (40, 220, 120), Exotic = (230, 90, 40);
+    private static readonly (byte R, byte G, byte B) HighEnd = (230, 160, 40), Exotic = (230, 90, 40);
 
     /// <summary>What the frame shows in each tile: a pack item and the tile outline's colour (none for the signature and skills).</summary>
     private static readonly Dictionary<LoadoutSlot, (string Id, (byte, byte, byte)? Outline)> Shown = new()
     {
         [LoadoutSlot.Signature] = ("arc-lance", null),
-        [LoadoutSlot.Primary] = ("harrow-ar", HighEnd),
-        [LoadoutSlot.Secondary] = ("gloamfire", Exotic),
-        [LoadoutSlot.Sidearm] = ("tern-p9", HighEnd),
-        [LoadoutSlot.Mask] = ("whisperveil", HighEnd),
-        [LoadoutSlot.Backpack] = ("ironbark-pack", GearSet),
-        [LoadoutSlot.Chest] = ("sunder-plate", Exotic),
-        [LoadoutSlot.Gloves] = ("ironbark-gloves", GearSet),
-        [LoadoutSlot.Holster] = ("norrow-holster", HighEnd),
-        [LoadoutSlot.Kneepads] = ("norrow-kneepads", HighEnd),
+        [LoadoutSlot.Primary] = ("harbor-carbine", HighEnd),
+        [LoadoutSlot.Secondary] = ("seven-suns", Exotic),
+        [LoadoutSlot.Sidearm] = ("warden-pistol", HighEnd),
+        [LoadoutSlot.Mask] = ("night-watch", HighEnd),
+        [LoadoutSlot.Backpack] = ("patrol-backpack", HighEnd),
+        [LoadoutSlot.Chest] = ("glass-heart", Exotic),
+        [LoadoutSlot.Gloves] = ("work-gloves", HighEnd),
+        [LoadoutSlot.Holster] = ("drop-holster", HighEnd),
+        [LoadoutSlot.Kneepads] = ("knee-guards", HighEnd),
         [LoadoutSlot.Skill1] = ("striker-drone", null),
         [LoadoutSlot.Skill2] = ("scanner-pulse", null),
     };
 
-    private static Stream Pack() =>
+    internal static Stream Pack() =>
         typeof(LoadoutUpdates).Assembly.GetManifestResourceStream("DormeVel.Loadout.references.zip")!;
 
     [Fact]
     public async Task Inventory_frame_is_read_with_the_apps_pack_and_sent_to_the_site()
     {
         var pack = ReferencePack.Load(Pack());
-        Assert.Equal(ItemRarity.Exotic, ItemCatalog.Load(Pack()).Rarity("Gloamfire"));
 
         var frame = BgraImage.Create(1920, 1080);
         foreach (var tile in InventoryLayout.Tiles)
@@ -55,13 +54,13 @@ public class BuildTests
 
         var reading = new LoadoutReader(pack).Read(frame, InventoryLayout.Create(1, 0, 0));
         Assert.Equal(
-            ["Signature=Arc Lance (Breacher)", "Primary=Harrow AR", "Secondary=Gloamfire", "Sidearm=Tern P9", "Mask=Whisperveil",
-             "Backpack=Ironbark Pack", "Chest=Sunder Plate", "Gloves=Ironbark Gloves", "Holster=Norrow Holster",
-             "Kneepads=Norrow Kneepads", "Skill1=Drone", "Skill2=Pulse"],
+            ["Signature=Arc Lance (Breacher)", "Primary=Harbor Carbine", "Secondary=Seven Suns", "Sidearm=Warden Pistol", "Mask=Night Watch",
+             "Backpack=Patrol Backpack", "Chest=Glass Heart", "Gloves=Work Gloves", "Holster=Drop Holster",
+             "Kneepads=Knee Guards", "Skill1=Drone", "Skill2=Pulse"],
             reading.Slots.Select(r => $"{r.Slot}={r.Best?.Name}{(r.IsSure ? "" : "?")}"));
 
         var handler = new Site(request => request.RequestUri!.AbsolutePath == "/loadout/scan"
-            ? """{"plannerUrl":"https://ixvizo.gg/planner/b1","unresolved":[],"review":[{"slot":"mask","item":{"slug":"whisperveil","name":"Whisperveil"},"alternatives":[]}]}"""
+            ? """{"plannerUrl":"https://ixvizo.gg/planner/b1","unresolved":[],"review":[{"slot":"mask","item":{"slug":"night-watch","name":"Night Watch"},"alternatives":[]}]}"""
             : """{"changed":true,"version":7,"plannerUrl":null,"unresolved":[],"review":[],"twitchLinked":true,"liveOnTwitch":false}""");
         var api = new BuildApiClient(new HttpClient(handler) { BaseAddress = new Uri("https://ixvizo.gg/") });
         var request = BuildRequest.FromReading(reading);
@@ -70,12 +69,12 @@ public class BuildTests
         var update = await api.UpdateLoadoutAsync(request, "tok");
 
         Assert.Equal(new Uri("https://ixvizo.gg/planner/b1"), preview.PlannerUrl);
-        Assert.Equal("Whisperveil", preview.Review.Single().Item.Name);
+        Assert.Equal("Night Watch", preview.Review.Single().Item.Name);
         Assert.Equal((true, 7L, false), (update.Changed, update.Version, update.LiveOnTwitch));
         var body = """
-            {"weapons":[{"slot":"primary","item":"harrow-ar"},{"slot":"secondary","item":"gloamfire"},{"slot":"sidearm","item":"tern-p9"}],
-            "gear":[{"slot":"mask","item":"whisperveil"},{"slot":"backpack","item":"ironbark-pack"},{"slot":"chest","item":"sunder-plate"},
-            {"slot":"gloves","item":"ironbark-gloves"},{"slot":"holster","item":"norrow-holster"},{"slot":"kneepads","item":"norrow-kneepads"}],
+            {"weapons":[{"slot":"primary","item":"harbor-carbine"},{"slot":"secondary","item":"seven-suns"},{"slot":"sidearm","item":"warden-pistol"}],
+            "gear":[{"slot":"mask","item":"night-watch"},{"slot":"backpack","item":"patrol-backpack"},{"slot":"chest","item":"glass-heart"},
+            {"slot":"gloves","item":"work-gloves"},{"slot":"holster","item":"drop-holster"},{"slot":"kneepads","item":"knee-guards"}],
             "skills":[{"name":"Striker Drone","sure":false,"alternatives":["Mender Drone"]},"Scanner Pulse"]
             """.ReplaceLineEndings("");
         Assert.Equal(

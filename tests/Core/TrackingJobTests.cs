@@ -5,6 +5,7 @@ using DormeVel.Core.Ocr;
 using DormeVel.Core.Regions;
 using DormeVel.Core.Sessions;
 using DormeVel.Core.Tracking;
+using DormeVel.ViewModels;
 
 namespace DormeVel.Tests.Core;
 
@@ -22,20 +23,22 @@ public class TrackingJobTests
     }
 
     [Fact]
-    public async Task Frames_read_detected_and_recorded_recap_the_xp_gained_and_the_pickup_once()
+    public async Task Frames_read_detected_and_recorded_recap_the_xp_gained_and_the_pickups_once_with_the_packs_rarities()
     {
         const byte XpRed = 200, PickupsRed = 100;
         var xp = new OcrRegion("XP", RegionValueKind.Integer, Fraction: true) { Bounds = new(0, 0, 1, 0.5) };
         var pickups = new OcrRegion("Pickups", RegionValueKind.Feed, FeedType.Notifications) { Bounds = new(0, 0.5, 1, 0.5) };
         var frame = BgraImage.Create(40, 20);
         for (var i = 0; i < frame.Pixels.Length; i += 4) frame.Pixels[i + 2] = i < frame.Pixels.Length / 2 ? XpRed : PickupsRed;
-        var ocr = new ColourOcr { Text = { [PickupsRed] = "Picked up Harbor Carbine" } };
+        var ocr = new ColourOcr { Text = { [PickupsRed] = "Picked up Old Faithful\nPicked up Seven Suns" } };
         var reader = new RegionReader(ocr);
         var detector = new EventDetector();
         var filter = new ChatOwnerFilter();
         var recorder = new SessionRecorder(Guid.NewGuid(), Start, "1.0");
+        var catalog = ItemCatalog.Load(BuildTests.Pack());
+        var feed = new List<EventItemViewModel>();
 
-        // The pickup stays on screen for both frames, which is what confirms it (ConfirmFrames).
+        // The pickups stay on screen for both frames, which is what confirms it (ConfirmFrames).
         foreach (var (seconds, xpText) in new[] { (1, "1,000 / 5,000"), (2, "1,250 / 5,000") })
         {
             ocr.Text[XpRed] = xpText;
@@ -46,12 +49,15 @@ public class TrackingJobTests
             var published = all.Count > 0 ? filter.Filter(all) : all;
             recorder.Record(readings, at);
             recorder.RecordEvents(published);
+            feed.AddRange(published.Select(e => EventItemViewModel.From(e, catalog)));
         }
 
-        var recap = SessionRecap.From(recorder.Snapshot(Start.AddMinutes(10)), new ItemCatalog([("Harbor Carbine", ItemRarity.Named)]));
+        var recap = SessionRecap.From(recorder.Snapshot(Start.AddMinutes(10)), catalog);
 
         Assert.Equal(("XP", 250L), (recap.Main!.Name, recap.Gained!.Value));
-        Assert.Equal((1, 1), (recap.Items, recap.Named));
-        Assert.Equal(new SessionDrop("Harbor Carbine", ItemRarity.Named), recap.BestDrop);
+        Assert.Equal((2, 1), (recap.Items, recap.Named));
+        Assert.Equal(new SessionDrop("Seven Suns", ItemRarity.Exotic), recap.BestDrop);
+        Assert.Equal([("Old Faithful", EventTone.Named), ("Seven Suns", EventTone.Exotic)],
+            feed.Where(f => f.Kind == GameEventKind.Item).Select(f => (f.Title, f.Tone)));
     }
 }
