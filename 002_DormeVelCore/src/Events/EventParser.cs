@@ -194,7 +194,7 @@ public static partial class EventParser
     }
 
     private static bool IsIconDebris(string word)
-        => word.Length == 1 && !char.IsDigit(word[0]) && word[0] != '+' || (word.Length <= 4 && !word.StartsWith('+') && word.Any(c => !char.IsLetterOrDigit(c)));
+        => !word.StartsWith('+') && (word.Length == 1 && !char.IsDigit(word[0]) || word.Length <= 4 && word.Any(c => !char.IsLetterOrDigit(c)));
 
     /// <summary>Lowercase letters and digits only — what the keys are matched on.</summary>
     public static string Normalize(string? text)
