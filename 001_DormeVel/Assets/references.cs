@@ -2,8 +2,9 @@
 // ReferencePack.Save: run `dotnet run 001_DormeVel/Assets/references.cs` after changing the list.
 // Each picture is a plain synthetic drawing (light shapes on black), distinct in outline so the
 // edge matcher tells the items of one slot apart.
-// The weapons and gear are the vendor catalogue's (002_DormeVelCore/src/Vendors/catalog.json), with its
-// rarities (high_end where it gives none); the signature weapons and skills are the pack's own.
+// The weapons and the high-end, named and exotic gear are the vendor catalogue's
+// (002_DormeVelCore/src/Vendors/catalog.json), with its rarities (high_end where it gives none); the
+// signature weapons, the gear set's pieces and the skills are the pack's own, as they are no vendor items.
 #:project ../../002_DormeVelCore/DormeVelCore.csproj
 #:property TargetFramework=net10.0-windows10.0.19041.0
 #:property EnableWindowsTargeting=true
@@ -70,6 +71,9 @@ ReferenceItem[] items =
     Gear("stone-wall", "Stone Wall", "backpack", "named", "Grupo Sombra S.A.", R(0.05, 0.3, 0.95, 0.85), R(0.05, 0.5, 0.95, 0.6, 0.5)),
     Gear("long-road", "Long Road", "kneepads", "named", "Petrov Defense Group", R(0.15, 0.05, 0.4, 0.95), R(0.6, 0.05, 0.85, 0.95), E(0.15, 0.35, 0.4, 0.6, 0.5), E(0.6, 0.35, 0.85, 0.6, 0.5)),
     Gear("glass-heart", "Glass Heart", "chest", "exotic", "Providence Defense", E(0.1, 0.1, 0.9, 0.9), R(0.45, 0.1, 0.55, 0.9, 0.4)),
+    Gear("ironbark-pack", "Ironbark Pack", "backpack", "gearset", "Ironbark", E(0.15, 0.25, 0.85, 0.95), R(0.3, 0.05, 0.7, 0.25, 0.6)),
+    Gear("ironbark-vest", "Ironbark Vest", "chest", "gearset", "Ironbark", R(0.3, 0.05, 0.7, 0.95), R(0.05, 0.1, 0.95, 0.45, 0.7)),
+    Gear("ironbark-gloves", "Ironbark Gloves", "gloves", "gearset", "Ironbark", E(0.1, 0.3, 0.45, 0.95), E(0.55, 0.3, 0.9, 0.95), R(0.25, 0.05, 0.75, 0.25, 0.5)),
     Skill("striker-drone", "Striker Drone", "Drone", E(0.2, 0.3, 0.8, 0.7), R(0.05, 0.2, 0.3, 0.3), R(0.7, 0.2, 0.95, 0.3)),
     Skill("mender-drone", "Mender Drone", "Drone", E(0.2, 0.3, 0.8, 0.7), R(0.05, 0.2, 0.3, 0.3), R(0.7, 0.2, 0.95, 0.3), R(0.45, 0.4, 0.55, 0.6, 0)),
     Skill("assault-turret", "Assault Turret", "Turret", R(0.25, 0.5, 0.75, 0.95), R(0.45, 0.1, 0.55, 0.5)),

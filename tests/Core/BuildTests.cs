@@ -8,7 +8,7 @@ namespace DormeVel.Tests.Core;
 
 public class BuildTests
 {
-    private static readonly (byte R, byte G, byte B) HighEnd = (230, 160, 40), Exotic = (230, 90, 40);
+    private static readonly (byte R, byte G, byte B) HighEnd = (230, 160, 40), GearSet = (40, 220, 120), Exotic = (230, 90, 40);
 
     /// <summary>What the frame shows in each tile: a pack item and the tile outline's colour (none for the signature and skills).</summary>
     private static readonly Dictionary<LoadoutSlot, (string Id, (byte, byte, byte)? Outline)> Shown = new()
@@ -18,9 +18,9 @@ public class BuildTests
         [LoadoutSlot.Secondary] = ("seven-suns", Exotic),
         [LoadoutSlot.Sidearm] = ("warden-pistol", HighEnd),
         [LoadoutSlot.Mask] = ("night-watch", HighEnd),
-        [LoadoutSlot.Backpack] = ("patrol-backpack", HighEnd),
+        [LoadoutSlot.Backpack] = ("ironbark-pack", GearSet),
         [LoadoutSlot.Chest] = ("glass-heart", Exotic),
-        [LoadoutSlot.Gloves] = ("work-gloves", HighEnd),
+        [LoadoutSlot.Gloves] = ("ironbark-gloves", GearSet),
         [LoadoutSlot.Holster] = ("drop-holster", HighEnd),
         [LoadoutSlot.Kneepads] = ("knee-guards", HighEnd),
         [LoadoutSlot.Skill1] = ("striker-drone", null),
@@ -55,7 +55,7 @@ public class BuildTests
         var reading = new LoadoutReader(pack).Read(frame, InventoryLayout.Create(1, 0, 0));
         Assert.Equal(
             ["Signature=Arc Lance (Breacher)", "Primary=Harbor Carbine", "Secondary=Seven Suns", "Sidearm=Warden Pistol", "Mask=Night Watch",
-             "Backpack=Patrol Backpack", "Chest=Glass Heart", "Gloves=Work Gloves", "Holster=Drop Holster",
+             "Backpack=Ironbark Pack", "Chest=Glass Heart", "Gloves=Ironbark Gloves", "Holster=Drop Holster",
              "Kneepads=Knee Guards", "Skill1=Drone", "Skill2=Pulse"],
             reading.Slots.Select(r => $"{r.Slot}={r.Best?.Name}{(r.IsSure ? "" : "?")}"));
 
@@ -73,14 +73,36 @@ public class BuildTests
         Assert.Equal((true, 7L, false), (update.Changed, update.Version, update.LiveOnTwitch));
         var body = """
             {"weapons":[{"slot":"primary","item":"harbor-carbine"},{"slot":"secondary","item":"seven-suns"},{"slot":"sidearm","item":"warden-pistol"}],
-            "gear":[{"slot":"mask","item":"night-watch"},{"slot":"backpack","item":"patrol-backpack"},{"slot":"chest","item":"glass-heart"},
-            {"slot":"gloves","item":"work-gloves"},{"slot":"holster","item":"drop-holster"},{"slot":"kneepads","item":"knee-guards"}],
+            "gear":[{"slot":"mask","item":"night-watch"},{"slot":"backpack","item":"ironbark-pack"},{"slot":"chest","item":"glass-heart"},
+            {"slot":"gloves","item":"ironbark-gloves"},{"slot":"holster","item":"drop-holster"},{"slot":"kneepads","item":"knee-guards"}],
             "skills":[{"name":"Striker Drone","sure":false,"alternatives":["Mender Drone"]},"Scanner Pulse"]
             """.ReplaceLineEndings("");
         Assert.Equal(
             [("POST https://ixvizo.gg/loadout/scan", "Bearer tok", body + "}"),
              ("POST https://ixvizo.gg/loadout/score", "Bearer tok", body + ""","specialization":"breacher"}""")],
             handler.Sent);
+    }
+
+    [Theory]
+    [InlineData(0.45, "ironbark-vest plate-carrier glass-heart", "Probably Ironbark, like your backpack and gloves: the picture alone is close between a few.")]
+    [InlineData(0.35, "plate-carrier glass-heart ironbark-vest", null)]
+    public void An_unsure_gear_set_tile_takes_the_set_two_sure_tiles_wear(double setScore, string order, string? note)
+    {
+        var pack = ReferencePack.Load(Pack());
+        SlotMatch Match(string id, double score) => new(id, score, [pack.Items.Single(i => i.Id == id)]);
+        SlotReading Tile(LoadoutSlot slot, bool sure, params SlotMatch[] matches) =>
+            new(slot, TileRarity.GearSet, false, matches, sure, BgraImage.Create(1, 1));
+        SlotReading[] slots =
+        [
+            Tile(LoadoutSlot.Backpack, true, Match("ironbark-pack", 0.9)),
+            Tile(LoadoutSlot.Chest, false, Match("plate-carrier", 0.5), Match("glass-heart", 0.48), Match("ironbark-vest", setScore)),
+            Tile(LoadoutSlot.Gloves, true, Match("ironbark-gloves", 0.9)),
+        ];
+
+        LoadoutReader.PreferWornSet(slots);
+
+        var chest = slots[1];
+        Assert.Equal((order, note, false), (string.Join(" ", chest.Matches.Select(m => m.Items[0].Id)), chest.Note, chest.IsSure));
     }
 
     [Theory]
