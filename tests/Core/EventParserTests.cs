@@ -29,12 +29,15 @@ public class EventParserTests
         Assert.Null(EventParser.Parse(feed, line));
     }
 
-    [Fact]
-    public void A_wrapped_award_amount_joins_its_reason()
+    [Theory]
+    [InlineData("2x Bounty complete", "+ 100", "2x Bounty complete")]
+    [InlineData("2x Bounty complete", "+ 1oo", "2x Bounty complete")]  // the amount's zeros read as letters
+    [InlineData("l x Bounty complete", "+ 100", "1x Bounty complete")] // the count read as a letter
+    public void A_wrapped_award_amount_joins_its_reason(string reason, string amount, string name)
     {
-        var parsed = EventParser.ParseLines(FeedType.Notifications, ["2x Bounty complete", "+ 100"]).Single();
+        var parsed = EventParser.ParseLines(FeedType.Notifications, [reason, amount]).Single();
 
-        Assert.Equal((GameEventKind.Xp, "2x Bounty complete", 100L), (parsed.Kind, parsed.Name, parsed.Amount));
+        Assert.Equal((GameEventKind.Xp, name, 100L), (parsed.Kind, parsed.Name, parsed.Amount));
     }
 
     [Fact]

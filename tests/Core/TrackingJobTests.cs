@@ -60,4 +60,12 @@ public class TrackingJobTests
         Assert.Equal([("Old Faithful", EventTone.Named), ("Seven Suns", EventTone.Exotic)],
             feed.Where(f => f.Kind == GameEventKind.Item).Select(f => (f.Title, f.Tone)));
     }
+
+    [Fact]
+    public void Without_an_xp_report_the_recap_takes_the_region_that_moved_most()
+    {
+        RegionSessionStats Region(string name, long? gained) => new(name, RegionValueKind.Integer, 0, gained, 0, 0, 1, [], Gained: gained);
+
+        Assert.Equal("Scrap", SessionRecap.MainRegion([Region("Credits", null), Region("Scrap", -500), Region("Marks", 200)])!.Name);
+    }
 }

@@ -1,7 +1,9 @@
+using System.Globalization;
 using System.Net;
 using System.Text.Json;
 using DormeVel.Core.Imaging;
 using DormeVel.Core.Vendors;
+using DormeVel.ViewModels;
 
 namespace DormeVel.Tests.Core;
 
@@ -71,6 +73,26 @@ public class VendorJobTests
             $"{i.GetProperty("kind").GetString()} {i.GetProperty("price")} {i.GetProperty("screenshot").GetRawText()} {i.GetProperty("attributes").GetArrayLength()}"));
         Assert.Equal("""{"name":"Weapon Damage","value":15,"percent":true}""", sentItems[0].GetProperty("core").GetRawText());
         Assert.Equal("invalid_items", (await Assert.ThrowsAsync<VendorApiException>(() => Client(site).SubmitAsync("gunsmith", [], [], "1.2.3", "tok"))).Error);
+    }
+
+    [Theory]
+    [InlineData("fr-FR")] // grouped with a narrow no-break space
+    [InlineData("de-CH")] // grouped with an apostrophe
+    public void A_price_the_player_edits_in_their_own_grouping_is_kept(string culture)
+    {
+        var before = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo(culture);
+        try
+        {
+            var row = new VendorItemViewModel(null!, new VendorItem("Field Mask", null!, VendorItemKind.Gear, null, 1250, null, null, [], null, false, false), 0);
+            row.PriceText = 1300.ToString("N0", CultureInfo.CurrentCulture);
+
+            Assert.Equal(1300, row.ToItem().Price);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = before;
+        }
     }
 
     [Theory]

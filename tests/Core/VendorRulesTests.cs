@@ -26,6 +26,18 @@ public class VendorRulesTests
         texts.Select((t, i) => new OcrTextLine(t.TrimStart('>'), new NormalizedRect(t.StartsWith('>') ? 0.7 : 0.05, 0.1 * i, 0.3, 0.05))).ToList();
 
     [Fact]
+    public void Layout_takes_a_level_label_read_twice_as_one_row()
+    {
+        // Rows 126 apart on a 1920x1125 frame; the first label is read again 2 pixels lower.
+        var lines = new[] { 300.0, 302, 426, 552 }
+            .Select(y => new OcrTextLine("Level 40", new NormalizedRect(700 / 1920.0, y / 1125, 60 / 1920.0, 20 / 1125.0))).ToList();
+
+        var layout = VendorLayout.Find(lines, 1920, 1125)!;
+
+        Assert.Equal([300, 426, 552], layout.RowTops.Select(y => Math.Round(y)));
+    }
+
+    [Fact]
     public void Row_gives_name_stock_brand_and_a_core_whose_value_wrapped_below_it()
     {
         Assert.Equal(

@@ -208,8 +208,9 @@ public sealed partial class AccountViewModel : ObservableObject
             }
 
             // The display is refreshed only when the features differ, so an unchanged answer does
-            // not refresh the flags or the crash-report user.
-            if (account.Features != Features)
+            // not refresh the flags or the crash-report user, and only while the token asked with
+            // is still the one signed in.
+            if (account.Features != Features && Token == token)
             {
                 AppLog.Info($"Site features changed: {account.Features}");
                 ShowAccount(account);
@@ -377,7 +378,9 @@ public sealed partial class AccountViewModel : ObservableObject
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
         {
-            // The person cancelled.
+            // The person cancelled; a token that already came in goes too.
+            if (_token is not null)
+                SetToken(null);
             State = AccountState.SignedOut;
         }
         catch (DeviceAuthException e)

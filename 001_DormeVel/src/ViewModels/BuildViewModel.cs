@@ -271,7 +271,7 @@ public sealed partial class BuildViewModel : ObservableObject
 
             await ReadAsync(source.ToBgraImage(), Path.GetFileName(dialog.FileName));
         }
-        catch (Exception ex) when (ex is IOException or NotSupportedException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or NotSupportedException or ArgumentException or FormatException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException)
         {
             ShowError($"Couldn't open {Path.GetFileName(dialog.FileName)}: {ex.Message}");
         }

@@ -24,7 +24,7 @@ public sealed class DropRowViewModel
     /// <summary>The item as it reads in the game.</summary>
     public string Name => drops.Name;
 
-    /// <summary>Relic or exotic get their own tone; anything else is "None".</summary>
+    /// <summary>Named or exotic get their own tone; anything else is "None".</summary>
     public string Tone => drops.Rarity switch
     {
         ItemRarity.Named => "Named",

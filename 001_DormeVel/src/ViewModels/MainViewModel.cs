@@ -1303,7 +1303,16 @@ public sealed partial class MainViewModel : ObservableObject
             // one the user chose.
             if (string.IsNullOrWhiteSpace(Settings.AgentName))
             {
-                ApplySettings(Settings with { AgentName = name });
+                try
+                {
+                    ApplySettings(Settings with { AgentName = name });
+                }
+                catch (IOException exception)
+                {
+                    AppLog.Warn("Couldn't save the agent name", exception);
+                    return;
+                }
+
                 if (!SettingsPage.IsDirty)
                 {
                     SettingsPage.Load();

@@ -188,7 +188,7 @@ public sealed partial class RegionEditorViewModel : ObservableObject
             SetFrame(bitmap.ToBgraImage(), Path.GetFileName(dialog.FileName));
             Message = null;
         }
-        catch (Exception ex) when (ex is IOException or NotSupportedException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or NotSupportedException or ArgumentException or FormatException or UnauthorizedAccessException)
         {
             Message = $"Couldn't open {Path.GetFileName(dialog.FileName)}: {ex.Message}";
         }
@@ -354,6 +354,7 @@ public sealed partial class RegionEditorViewModel : ObservableObject
             PreviewImage = null;
             PreviewText = null;
             PreviewError = null;
+            PreviewEvents = null;
             return;
         }
 
@@ -404,6 +405,7 @@ public sealed partial class RegionEditorViewModel : ObservableObject
             if (version != _previewVersion) return;
             PreviewImage = null;
             PreviewText = null;
+            PreviewEvents = null;
             PreviewError = ex.Message;
         }
     }

@@ -254,7 +254,7 @@ public sealed partial class RollsViewModel(MainViewModel main) : ObservableObjec
 		{
 			await ReadAsync(Load(dialog.FileName), Path.GetFileName(dialog.FileName));
 		}
-		catch (Exception exception) when (exception is IOException or NotSupportedException or ArgumentException)
+		catch (Exception exception) when (exception is IOException or NotSupportedException or ArgumentException or FormatException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException)
 		{
 			ShowError("Couldn't open " + Path.GetFileName(dialog.FileName) + ": " + exception.Message);
 		}

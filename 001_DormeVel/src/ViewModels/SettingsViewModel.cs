@@ -366,6 +366,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         // stays in the save bar until dismissed or the next edit.
         if (notes.Count == 0)
         {
+            Message = null;
             _main.Toast("Settings saved");
         }
         else

@@ -99,7 +99,8 @@ public sealed partial class VendorItemViewModel(VendorViewModel owner, VendorIte
 	{
 		Name = string.IsNullOrWhiteSpace(Name) ? Item.Name : Name.Trim(),
 		Price = long.TryParse(
-			PriceText.Replace(",", "").Replace(".", "").Replace(" ", "").Replace("\u00a0", ""),
+			PriceText.Replace(",", "").Replace(".", "").Replace(" ", "").Replace("\u00a0", "")
+				.Replace(CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator, ""),
 			NumberStyles.None,
 			CultureInfo.InvariantCulture,
 			out long price) ? price : Item.Price

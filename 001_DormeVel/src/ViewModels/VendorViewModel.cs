@@ -297,7 +297,7 @@ public sealed partial class VendorViewModel : ObservableObject
                     image.EndInit();
                     await ReadAsync(ImageConversions.ToBgraImage(image), Path.GetFileName(file));
                 }
-                catch (Exception ex) when (ex is IOException or NotSupportedException or ArgumentException)
+                catch (Exception ex) when (ex is IOException or NotSupportedException or ArgumentException or FormatException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException)
                 {
                     ShowError("Couldn't open " + Path.GetFileName(file) + ": " + ex.Message);
                 }

@@ -62,7 +62,7 @@ public partial class HomePage
             delay += 80;
         }
         // The chart draws after the numbers so the eye reads the stats first.
-        RecapChart.PlayReveal(delayMs: 350);
+        RecapChart.PlayReveal(delayMs: delay);
     }
 
     private void OnFeedChanged(object? sender, NotifyCollectionChangedEventArgs e)

@@ -62,7 +62,8 @@ public static class Motion
         }
 
         // Opacity completes well inside the transform: the eye needs less time for fade than
-        // for travel.
+        // for travel. Set to 0 first so there is no flash at full opacity during the delay.
+        element.Opacity = 0;
         element.BeginAnimation(UIElement.OpacityProperty, FromTo(0, 1, durationMs * 0.7, delayMs));
         translate.BeginAnimation(TranslateTransform.YProperty,
             FromTo(distance, 0, durationMs, delayMs));
@@ -309,6 +310,7 @@ public static class Motion
                 element.SizeChanged += OnBreatheSized;
                 return;
             }
+            element.Opacity = 0;
             element.BeginAnimation(UIElement.OpacityProperty,
                 Animate([(0, 0), (opacity, period * 0.15), (0, period * 0.6), (0, period)], period, ease, begin));
             scale.BeginAnimation(ScaleTransform.ScaleXProperty,

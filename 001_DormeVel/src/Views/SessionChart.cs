@@ -120,7 +120,7 @@ public sealed class SessionChart : FrameworkElement
         // Nothing but the transparent hit area is drawn when there are no samples or the control
         // is too small to leave at least ten pixels of plot beside the axis strips.
         if (samples == null || samples.Count < 1 || ActualWidth <= (axes ? AxisWidth : 0) + 10 ||
-            ActualHeight <= (axes ? AxisHeight : 0) + 10)
+            ActualHeight <= (axes ? AxisHeight + 12 : 0) + 10)
             return;
         var plot = axes
             ? new Rect(AxisWidth, 6, ActualWidth - AxisWidth - 6, ActualHeight - AxisHeight - 12)

@@ -183,14 +183,17 @@ public static partial class EventParser
                        .Replace('’', '\'').Replace('‘', '\'').Replace('•', ' ').Replace('|', ' ');
         text = Spaces().Replace(text, " ").Trim();
         text = DoubleV().Replace(text, m => m.Value[0] == 'V' ? "W" : "w");
-        // Icons in front of a line are read as stray symbols; they go, but the last word always stays.
+        // Icons in front of a line are read as stray symbols; they go, but the last word always
+        // stays, and so does a count such as "l x Bounty".
         var at = 0;
         var parts = text.Split(' ', StringSplitOptions.None);
-        while (at < parts.Length - 1 && IsIconDebris(parts[at])) at++;
+        while (at < parts.Length - 1 && IsIconDebris(parts[at]) && !CountReason().IsMatch(string.Join(' ', parts[at..]))) at++;
         text = string.Join(' ', parts[at..]);
         // A line that starts with "+" keeps its trailing letters untouched, so "+300 Goo" on a
-        // gain line is never turned into zeros. Otherwise "Bounty +3oo" becomes "Bounty +300".
-        return text.StartsWith('+') ? text : ZerosAsLetters().Replace(text, m => m.Groups["n"].Value + new string('0', m.Groups["zeros"].Value.Length));
+        // gain line is never turned into zeros, unless the line is only the amount: "+ 3oo" and
+        // "Bounty +3oo" become "+ 300" and "Bounty +300".
+        var zeros = ZerosAsLetters().Replace(text, m => m.Groups["n"].Value + new string('0', m.Groups["zeros"].Value.Length));
+        return text.StartsWith('+') && !AmountOnly().IsMatch(zeros) ? text : zeros;
     }
 
     private static bool IsIconDebris(string word)

@@ -64,10 +64,10 @@ internal static class EdgeMatcher
             double dx = col - width / 2.0, dy = row - height / 2.0;
 
             // Inverse rotation, then inverse scale, then recenter on the source.
-            double sx = Math.Clamp((dx * cos + dy * sin) / scale + source.Width / 2.0, 0, source.Width - 1.001);
+            double sx = Math.Clamp((dx * cos + dy * sin) / scale + source.Width / 2.0, 0, Math.Max(0, source.Width - 1.001));
             // Clamping just under the last index keeps x0 + 1 inside the row in most cases; the
             // branch below covers the rest.
-            double sy = Math.Clamp((-dx * sin + dy * cos) / scale + source.Height / 2.0, 0, source.Height - 1.001);
+            double sy = Math.Clamp((-dx * sin + dy * cos) / scale + source.Height / 2.0, 0, Math.Max(0, source.Height - 1.001));
 
             int x0 = (int)Math.Floor(sx), y0 = (int)Math.Floor(sy);
             // With a one-pixel-wide or one-pixel-tall source there is no neighbour to blend, so

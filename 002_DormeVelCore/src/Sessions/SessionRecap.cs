@@ -18,8 +18,8 @@ public sealed partial record SessionRecap
 
     /// <summary>
     /// The region to recap among the integer regions that are not retired: the <c>XP</c> report if
-    /// there is one, else the one with the biggest move — a draining stockpile counts — and else the
-    /// first of them.
+    /// there is one, else the one with the biggest move — a draining stockpile counts, a region with
+    /// no gain on record counts as no move — and else the first of them.
     /// </summary>
     public static RegionSessionStats? MainRegion(IEnumerable<RegionSessionStats> regions)
     {
@@ -29,7 +29,7 @@ public sealed partial record SessionRecap
         // by absolute change, so a loss of 500 outranks a gain of 200. Capped regions remain
         // reachable only through the final fallback to the first region.
         return all.FirstOrDefault(r => IsXp(r.Name))
-            ?? all.Where(r => !r.Capped).OrderByDescending(r => Math.Abs(r.Gained!.Value)).FirstOrDefault()
+            ?? all.Where(r => !r.Capped).OrderByDescending(r => Math.Abs(r.Gained ?? 0)).FirstOrDefault()
             ?? all.FirstOrDefault();
     }
 

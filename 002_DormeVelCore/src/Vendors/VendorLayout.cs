@@ -124,6 +124,12 @@ public sealed class VendorLayout
         foreach ((double _, double y, double _) in level.Skip(1))
         {
             double gap = y - rows[^1];
+            // A gap under 40% of the pitch is the same row read twice, as in Pitch.
+            if (gap <= 0.4 * pitch)
+            {
+                continue;
+            }
+
             // Rounds the gap to a whole number of pitches, e.g. a gap of 251 with pitch 125.5
             // gives 2, so one missing row is filled in; gaps implying more than six missing rows
             // are left unfilled.

@@ -639,9 +639,9 @@ public static partial class VendorText
     {
         var digits = new string(text.Select(c => c switch
         {
-            'I' or 'i' or 'l' or '|' => '1',
+            'I' or 'i' or 'l' or 'L' or '|' => '1',
             'O' or 'o' => '0',
-            'S' => '5',
+            'S' or 's' => '5',
             _ => c,
         }).ToArray());
         // NumberStyles.None rejects a sign or spaces, so a leftover letter makes the count null.
