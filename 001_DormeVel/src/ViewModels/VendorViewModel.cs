@@ -396,15 +396,15 @@ public sealed partial class VendorViewModel : ObservableObject
     {
         // The token is captured before the await. A rejection then signs out this token, not one
         // that was signed in while the request was in flight.
-        var submission = main.Account.Token;
-        if (submission == null)
+        var token = main.Account.Token;
+        if (token == null)
             return;
 
         IsBusy = true;
         try
         {
             var (items, screenshots) = Submission();
-            var result = await main.Account.VendorApi.SubmitAsync(SelectedVendor?.Slug, items, screenshots, main.AppVersion, submission);
+            var result = await main.Account.VendorApi.SubmitAsync(SelectedVendor?.Slug, items, screenshots, main.AppVersion, token);
             AppLog.Info($"Vendor stock sent for review: #{result.Id}, {result.Items} items, {result.Matched} recognised, " +
                 $"{screenshots.Count} screenshots, vendor {SelectedVendor?.Slug ?? "not sure"}");
 
@@ -419,7 +419,7 @@ public sealed partial class VendorViewModel : ObservableObject
         }
         catch (VendorApiException ex) when (ex.IsUnauthorized)
         {
-            main.Account.OnTokenRejected(submission);
+            main.Account.OnTokenRejected(token);
             ShowError("You were signed out of " + main.Account.SiteName + ". Sign in again, then send it.");
         }
         catch (VendorApiException ex)
@@ -465,12 +465,12 @@ public sealed partial class VendorViewModel : ObservableObject
             .Take(MaxItemsPerSubmission)
             .Select(i =>
             {
-                var frame = i.ToItem();
+                var item = i.ToItem();
                 // An item points at its screenshot by position in the kept list, not by its index
                 // in _frames. For example, with kept = [2, 5], an item from frame 5 gets 1, and an
                 // item from frame 3 gets null.
-                var kept_at = kept.IndexOf(i.Frame);
-                return new VendorSubmissionItem(frame, kept_at < 0 ? null : kept_at);
+                var keptAt = kept.IndexOf(i.Frame);
+                return new VendorSubmissionItem(item, keptAt < 0 ? null : keptAt);
             })
             .ToArray();
 
