@@ -286,7 +286,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         }
 
         var previous = _main.Settings;
-        var updated = previous with
+        var next = previous with
         {
             ProcessName = process,
             IntervalMs = (int)Math.Round(IntervalSeconds * 1000),
@@ -314,11 +314,9 @@ public sealed partial class SettingsViewModel : ObservableObject
                 : UpdateChannel,
         };
 
-        // A separate name for the applied settings, used in the comparisons after the reload.
-        var next = updated;
         try
         {
-            _main.ApplySettings(updated);
+            _main.ApplySettings(next);
         }
         catch (IOException exception)
         {
