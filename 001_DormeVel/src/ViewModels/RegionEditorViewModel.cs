@@ -376,8 +376,7 @@ public sealed partial class RegionEditorViewModel : ObservableObject
             PreviewEvents = null;
             if (region.Kind == RegionValueKind.Integer)
             {
-                var number = reading.Number;
-                PreviewText = number is long n
+                PreviewText = reading.Number is long n
                     ? $"{n:N0}   (shows \"{text}\")"
                     : text.Length == 0 ? "Nothing yet" : $"No number in \"{text}\"";
             }
