@@ -284,9 +284,9 @@ public static class Motion
 
         (double period, double from, double to, double opacity, IEasingFunction ease) = loop switch
         {
-            MotionLoop.Ping => (2600, 1, 2.8, 0.7, (IEasingFunction)Ease),
-            MotionLoop.Ripple => (2700, 0.35, 1.1, 0.7, (IEasingFunction)Ease),
-            _ => (2600, 1, 1, 0.6, (IEasingFunction)EaseInOut)
+            MotionLoop.Ping => (2600, 1, 2.8, 0.7, Ease),
+            MotionLoop.Ripple => (2700, 0.35, 1.1, 0.7, Ease),
+            _ => (2600, 1, 1, 0.6, EaseInOut)
         };
         var period_ = GetLoopPeriod(element);
         if (period_ > 0) period = period_;
