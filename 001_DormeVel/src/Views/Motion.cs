@@ -288,12 +288,12 @@ public static class Motion
             MotionLoop.Ripple => (2700, 0.35, 1.1, 0.7, Ease),
             _ => (2600, 1, 1, 0.6, EaseInOut)
         };
-        var period_ = GetLoopPeriod(element);
-        if (period_ > 0) period = period_;
+        var customPeriod = GetLoopPeriod(element);
+        if (customPeriod > 0) period = customPeriod;
         var begin = TimeSpan.FromMilliseconds(GetLoopDelay(element));
         // Ping finishes its growth and fade at 70% of the period and holds there, leaving a quiet
         // gap before the next pulse; Ripple and Breathe use the whole period.
-        var fadeIn = period * (loop == MotionLoop.Ping ? 0.7 : 1);
+        var fadeEnd = period * (loop == MotionLoop.Ping ? 0.7 : 1);
 
         if (loop == MotionLoop.Breathe)
         {
@@ -324,9 +324,9 @@ public static class Motion
         // counting down the loop delay.
         element.Opacity = 0;
         element.BeginAnimation(UIElement.OpacityProperty,
-            Animate([(opacity, 0), (0, fadeIn), (0, period)], period, ease, begin));
+            Animate([(opacity, 0), (0, fadeEnd), (0, period)], period, ease, begin));
         // One timeline serves both axes, keeping Ping and Ripple uniform in scale.
-        var scaleTrack = Animate([(from, 0), (to, fadeIn), (to, period)], period, ease, begin);
+        var scaleTrack = Animate([(from, 0), (to, fadeEnd), (to, period)], period, ease, begin);
         scale.BeginAnimation(ScaleTransform.ScaleXProperty, scaleTrack);
         scale.BeginAnimation(ScaleTransform.ScaleYProperty, scaleTrack);
     }
