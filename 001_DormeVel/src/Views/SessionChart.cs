@@ -48,7 +48,7 @@ public sealed class SessionChart : FrameworkElement
     private const double AxisWidth = 76;  // y labels
     private const double AxisHeight = 18; // x labels
 
-    // The series colour — BrushKey.Accent — without reading the theme per render.
+    // The series colour — AccentBrush — without reading the theme per render.
     private static readonly Color AccentColor = Color.FromRgb(0xFF, 0x7A, 0x1A);
     private static readonly Pen LinePen = Frozen(new Pen(Frozen(new SolidColorBrush(AccentColor)), 2) { LineJoin = PenLineJoin.Round });
     private static readonly Pen GridPen = Frozen(new Pen(Frozen(new SolidColorBrush(Color.FromArgb(0x14, 0xFF, 0xFF, 0xFF))), 1));
