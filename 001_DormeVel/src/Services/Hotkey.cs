@@ -61,7 +61,7 @@ public readonly record struct Hotkey(ModifierKeys Modifiers, Key Key)
     {
         var modifiers = Modifiers;
         var names = ModifierNames.Where(m => modifiers.HasFlag(m.Modifier)).Select(m => m.Name);
-        var key = Key is >= Key.D0 and <= Key.D9 ? ((int)(Key - Key.D0)).ToString() : Key.ToString();
+        var key = Key is >= Key.D0 and <= Key.D9 ? (Key - Key.D0).ToString() : Key.ToString();
         return string.Join(" + ", names.Append(key));
     }
 }
