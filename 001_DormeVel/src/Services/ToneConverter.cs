@@ -33,9 +33,8 @@ public sealed class ToneConverter : IValueConverter
 
     static Brush Color(EventTone tone)
     {
-        var resources = Application.Current;
         // FindResource throws if a brush key is missing from the application resources.
-        return (Brush)resources.FindResource(tone switch
+        return (Brush)Application.Current.FindResource(tone switch
         {
             EventTone.Exotic => "ExoticBrush",
             EventTone.Named => "NamedBrush",
