@@ -139,7 +139,7 @@ public static partial class EventParser
         // The label is removed before the known-name check, so "Dark Zone Matchmake" is looked up
         // as "Dark Zone".
         text = Matchmake().Replace(text, "").Trim();
-        if (BannerNames.Correct(text) is { } mistake) text = mistake;
+        if (BannerNames.Correct(text) is { } corrected) text = corrected;
         // A line that starts lower-case is only a banner when the name is a known one.
         else if (text.Length > 0 && char.IsLower(text[0]) && !BannerNames.IsKnown(text)) return null;
 
