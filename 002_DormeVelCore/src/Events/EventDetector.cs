@@ -185,19 +185,19 @@ public sealed class EventDetector
                 cluster.LastSeen = at;
                 // A frame showing no more copies than were already emitted confirms nothing new
                 // and ends any pending confirmation.
-                if (frame.Item1 <= cluster.Emitted)
+                if (frame.Count <= cluster.Emitted)
                 {
                     cluster.PendingFrames = 0;
                     // A whole loot-table row is sixteen pixels, which at 120 %
                     // scaling OCR now reads on one frame and misses on the next.
                     // Two consecutive shorts are the picked-item collapse; one
                     // is not.
-                    cluster.FewerFrames = frame.Item1 < cluster.Emitted ? cluster.FewerFrames + 1 : 0;
+                    cluster.FewerFrames = frame.Count < cluster.Emitted ? cluster.FewerFrames + 1 : 0;
                     // The emitted count is lowered only after ConfirmFrames frames in a row with
                     // fewer copies, so one missed row cannot cause a re-emit.
                     if (cluster.FewerFrames >= ConfirmFrames)
                     {
-                        cluster.Emitted = frame.Item1;
+                        cluster.Emitted = frame.Count;
                         cluster.FewerFrames = 0;
                     }
                     continue;
@@ -208,21 +208,21 @@ public sealed class EventDetector
                     cluster.PendingSince = at;
                     // Copies are counted from the first frame of a confirmation run, then reduced
                     // to the smallest count seen across the run.
-                    cluster.PendingCopies = frame.Item1;
+                    cluster.PendingCopies = frame.Count;
                     cluster.Reads.Clear();
                 }
                 else
                 {
-                    cluster.PendingCopies = Math.Min(cluster.PendingCopies, frame.Item1);
+                    cluster.PendingCopies = Math.Min(cluster.PendingCopies, frame.Count);
                 }
-                cluster.Reads.Add(frame.Item2);
+                cluster.Reads.Add(frame.Line);
                 // Chat needs three frames that agree, other feeds two; the frames do not have to
                 // be consecutive within ConfirmWindow.
                 if (++cluster.PendingFrames < _confirmations)
                 {
                     continue;
                 }
-                var line = frame.Item2;
+                var line = frame.Line;
                 if (feed == FeedType.Banner)
                 {
                     var (best, count) = BestBanner(cluster.Reads);
