@@ -258,11 +258,10 @@ public sealed class EventDetector
         {
             // Reads are grouped by key; each group keeps its latest read and its position, so
             // among equals the most recent wins.
-            var winner = reads.Select((line, index) => (Line: line, Index: index))
+            return reads.Select((line, index) => (Line: line, Index: index))
                 .GroupBy(read => read.Line.Key)
                 .Select(g => (Line: g.Last().Line, Count: g.Count(), Index: g.Last().Index))
                 .OrderByDescending(g => BannerNames.IsKnown(g.Line.Name)).ThenByDescending(g => g.Count).ThenBy(g => BannerNames.Garble(g.Line.Name)).ThenByDescending(g => g.Index).Select(g => (g.Line, g.Count)).First();
-            return winner;
         }
     }
 
