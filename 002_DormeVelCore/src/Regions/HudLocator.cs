@@ -357,11 +357,11 @@ public static class HudLocator
         var right = lines.Max(l => l.Bounds.X + l.Bounds.Width);
         // Widens only when the text runs past the calibrated width, plus a margin of half a line
         // converted to width units.
-        var fixedWidth = right > left + width
+        var boxRight = right > left + width
             ? right + gap / aspect
             : left + width;
 
-        return region with { Bounds = Clamp(new NormalizedRect(left, top, fixedWidth - left, height)) };
+        return region with { Bounds = Clamp(new NormalizedRect(left, top, boxRight - left, height)) };
     }
 
     /// <summary>The fixed spots are not tied to how many lines the column holds.</summary>
