@@ -50,7 +50,7 @@ public static class ImageOps
         // float is cast or rounded per pixel. An axis whose step is 1 has
         // weight 0 on every target pixel, so the rows are kept whole and the
         // columns are bit-exact point sampling.
-        var source4 = source.Pixels;
+        var sourcePixels = source.Pixels;
         var target = BgraImage.Create(width, height);
         var pixels = target.Pixels;
         var stepX = (double)source.Width / width;
@@ -102,8 +102,8 @@ public static class ImageOps
                     // Each row is first blended across the columns into 16.8 fixed point: byte ×
                     // 256 plus difference × weight, so 10 and 20 at weight 128 give 2560 + 1280 =
                     // 3840.
-                    var top = (source4[r0 + channel] << 8) + (source4[r1 + channel] - source4[r0 + channel]) * weight;
-                    var bottom = (source4[r2 + channel] << 8) + (source4[r3 + channel] - source4[r2 + channel]) * weight;
+                    var top = (sourcePixels[r0 + channel] << 8) + (sourcePixels[r1 + channel] - sourcePixels[r0 + channel]) * weight;
+                    var bottom = (sourcePixels[r2 + channel] << 8) + (sourcePixels[r3 + channel] - sourcePixels[r2 + channel]) * weight;
                     // The second blend down the rows lifts the result to 16.16; adding 32768 (half
                     // of 65536) before the shift rounds to nearest rather than down, so 3840 × 256
                     // with no vertical change gives 15.
@@ -155,13 +155,13 @@ public static class ImageOps
     public static BgraImage Pad(BgraImage source, int margin)
     {
         ArgumentOutOfRangeException.ThrowIfNegative(margin);
-        var (br, bg, bb) = EdgeColor(source);
+        var (bb, bg, br) = EdgeColor(source);
         var padded = BgraImage.Create(source.Width + 2 * margin, source.Height + 2 * margin);
         var pixels = padded.Pixels;
         // Every pixel is filled as one little-endian uint, so the low byte lands in blue; the
         // tuple from EdgeColor is named B, G, R and is unpacked here in that order, giving B in
         // the lowest byte, then G, then R, with alpha 255 on top.
-        MemoryMarshal.Cast<byte, uint>(pixels.AsSpan()).Fill(br | ((uint)bg << 8) | ((uint)bb << 16) | 0xFF000000);
+        MemoryMarshal.Cast<byte, uint>(pixels.AsSpan()).Fill(bb | ((uint)bg << 8) | ((uint)br << 16) | 0xFF000000);
 
         var rowBytes = source.Stride;
         for (var y = 0; y < source.Height; y++)
@@ -227,14 +227,14 @@ public static class ImageOps
         var threshold = OtsuThreshold(source);
         var (eb, eg, er) = EdgeColor(source);
         // Uses the same weights as Luma so the border's brightness is judged on the scale the
-        // threshold came from; true means the background is light.
-        var background = (eb * 29 + eg * 150 + er * 77) >> 8 < threshold;
+        // threshold came from; true means the background is dark.
+        var darkBackground = (eb * 29 + eg * 150 + er * 77) >> 8 < threshold;
         for (var i = 0; i < ink.Length; i++)
         {
             var dark = Luma(source.Pixels, i * 4) < threshold;
             // On a light background the dark pixels are ink; on a dark one the light pixels are,
             // so the glyphs are ink either way.
-            ink[i] = background ? !dark : dark;
+            ink[i] = darkBackground ? !dark : dark;
         }
 
         var label = new int[ink.Length];
@@ -307,13 +307,13 @@ public static class ImageOps
         var middle = letters.Average(m => (m.Top + m.Bottom) / 2.0);
         var keep = boxes.Select(m =>
         {
-            var box = m.Bottom - m.Top + 1;
+            var boxHeight = m.Bottom - m.Top + 1;
             // A short component that starts at or below the glyphs' middle line is a dot or dash
             // sitting low between digits; 45% of a 40 pixel digit is 18 pixels.
-            var low = box <= digitHeight * 0.45 && m.Top >= middle;
+            var low = boxHeight <= digitHeight * 0.45 && m.Top >= middle;
             // A component small in both directions, at most 12% of the digit height each way, is
             // noise wherever it sits.
-            var speck = box <= digitHeight * 0.12 && m.Right - m.Left + 1 <= digitHeight * 0.12;
+            var speck = boxHeight <= digitHeight * 0.12 && m.Right - m.Left + 1 <= digitHeight * 0.12;
             return !low && !speck;
         }).ToArray();
 
