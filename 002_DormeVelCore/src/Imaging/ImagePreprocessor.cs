@@ -23,8 +23,7 @@ public static class ImagePreprocessor
 
     private static BgraImage Apply(BgraImage frame, OcrRegion region, double scale)
     {
-        var ranges = region.Bounds.ToPixels(frame.Width, frame.Height);
-        var image = ImageOps.Crop(frame, ranges);
+        var image = ImageOps.Crop(frame, region.Bounds.ToPixels(frame.Width, frame.Height));
         var options = region.Preprocess;
 
         // A scale of 0 or less, or exactly 1, leaves the crop as it is.
