@@ -36,7 +36,7 @@ public static class ModuleResolver
             }
             // Recursing through the same visiting set means a chain A to B to A stops at the
             // repeat, so every module in a cycle resolves off.
-            return module.Requires is null || (byId.TryGetValue(module.Requires, out var dependancy) && IsOn(dependancy, visiting));
+            return module.Requires is null || (byId.TryGetValue(module.Requires, out var dependency) && IsOn(dependency, visiting));
         }
 
         var on = new HashSet<string>(StringComparer.Ordinal);
