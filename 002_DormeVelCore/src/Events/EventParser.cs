@@ -15,17 +15,17 @@ public static partial class EventParser
         var prepared = Prepare(feed, lines);
         // Each prepared line is parsed once and kept beside its text, so the unread lines can be
         // picked out later without parsing again.
-        var certified = prepared.Select(l => (line: l, parsed: Parse(feed, l))).ToList();
+        var parsedLines = prepared.Select(l => (line: l, parsed: Parse(feed, l))).ToList();
 
         // On the rewards panel the unread lines are the items: short, all-digit and header
         // lines are left out, the rest is attached to every reward read.
-        if (feed != FeedType.Rewards) return certified.Select(p => p.parsed).OfType<ParsedLine>().ToList();
+        if (feed != FeedType.Rewards) return parsedLines.Select(p => p.parsed).OfType<ParsedLine>().ToList();
         // Unread lines are normalized before filtering, so "Targeted Loot" and "1,250" both drop
         // out: the first equals the header key, the second is all digits once the comma goes.
-        var loot = certified.Where(p => p.parsed is null).Select(p => Normalize(p.line))
-                            .Where(k => k.Length >= 4 && k != "targetedloot" && !k.All(char.IsDigit)).ToArray();
-        return certified.Select(p => p.parsed).OfType<ParsedLine>()
-                        .Select(p => p with { Loot = loot }).ToList();
+        var loot = parsedLines.Where(p => p.parsed is null).Select(p => Normalize(p.line))
+                              .Where(k => k.Length >= 4 && k != "targetedloot" && !k.All(char.IsDigit)).ToArray();
+        return parsedLines.Select(p => p.parsed).OfType<ParsedLine>()
+                          .Select(p => p with { Loot = loot }).ToList();
     }
 
     /// <summary>The lines of three characters or more that no reader could name.</summary>
