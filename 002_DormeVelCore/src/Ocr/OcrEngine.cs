@@ -199,9 +199,9 @@ public sealed class WindowsOcrEngine : IOcrEngine
             var minY = double.MaxValue;
             var maxX = double.MinValue;
             var maxY = double.MinValue;
-            foreach (var box in line.Words)
+            foreach (var word in line.Words)
             {
-                Rect rect = box.BoundingRect;
+                Rect rect = word.BoundingRect;
                 foreach ((double px, double py) in new[]
                 {
                     (rect.X, rect.Y),
