@@ -349,12 +349,12 @@ public static partial class VendorText
         var core = cores.FirstOrDefault();
         // Extra cores come before attributes, and the whole list is cut to four, so a second core
         // can push the fourth attribute out.
-        var moreCores = cores.Skip(1).Concat(stats).Take(4).ToArray();
+        var attributes = cores.Skip(1).Concat(stats).Take(4).ToArray();
         // A talent the catalog knows beats an earlier raw read; failing that, the first talent
         // read at all is kept.
         var talent = reads.Select(r => r.Talent).FirstOrDefault(t => t is not null && VendorCatalog.Default.FindTalent(t) is not null)
             ?? reads.Select(r => r.Talent).FirstOrDefault(t => t is not null);
-        return new VendorPanelText(name, rarity, core, moreCores, talent, null, null);
+        return new VendorPanelText(name, rarity, core, attributes, talent, null, null);
     }
 
     /// <summary>
