@@ -56,8 +56,8 @@ public static class RollGrader
         {
             // Attribute lines named as core are graded on the core scale of their limit rather
             // than the attribute one.
-            var core_ = coreNames.Contains(roll.Name, StringComparer.OrdinalIgnoreCase);
-            lines.Add((roll, core_, catalog.LimitOf(roll, kind, name, core_)));
+            var isCore = coreNames.Contains(roll.Name, StringComparer.OrdinalIgnoreCase);
+            lines.Add((roll, isCore, catalog.LimitOf(roll, kind, name, isCore)));
         }
 
         // An item is a Prototype when any roll sits past its ordinary maximum but within its Prototype maximum.
