@@ -57,9 +57,9 @@ public sealed class VendorLayout
     public static VendorLayout? Find(IReadOnlyList<OcrTextLine> lines, int frameWidth, int frameHeight)
     {
         OcrTextLine? restock = lines.FirstOrDefault(l => l.Text.TrimStart().StartsWith("Restock", StringComparison.OrdinalIgnoreCase));
-        List<(double X, double Y, double Y2)> level = lines
+        List<(double X, double Y, double Height)> level = lines
             .Where(l => IsLevelLabel(l.Text))
-            .Select(l => (X: l.Bounds.X * frameWidth, Y: l.Bounds.Y * frameHeight, Y2: l.Bounds.Height * frameHeight))
+            .Select(l => (X: l.Bounds.X * frameWidth, Y: l.Bounds.Y * frameHeight, Height: l.Bounds.Height * frameHeight))
             .ToList();
         if (level.Count == 0)
         {
