@@ -144,8 +144,7 @@ public sealed class VendorDigits
         // Scale the whole box into one work grid, off its brightest channel rather than BT.601's
         // luma, so coloured digits keep their contrast against a dark backdrop.
         var scale = Math.Clamp(WorkHeight / (double)rect.Height, 1, 8);
-        int workW = (int)(rect.Width * scale), workH = (int)(rect.Height * scale);
-        int width = workW;
+        int width = (int)(rect.Width * scale), workH = (int)(rect.Height * scale);
 
         // Resampled straight to the scaled grid, so every later step works in work-grid pixels.
         var pixels = Brightest(frame, rect, width, workH);

@@ -40,8 +40,7 @@ public sealed class VendorReader
             // Stops when a row of 90 scaled pixels would run past the bottom of the frame; at most
             // three extra rows are added.
             if (nextTop + 90 * layout.Scale > frame.Height) break;
-            var testRect = layout.LevelCell(frame, nextTop);
-            var test = await ReadCellAsync(frame, testRect, layout.Scale, ocr, cancellationToken, zoom: CellZoom);
+            var test = await ReadCellAsync(frame, layout.LevelCell(frame, nextTop), layout.Scale, ocr, cancellationToken, zoom: CellZoom);
             // A row is added only when its level cell reads as a level label; the first miss ends
             // the search.
             if (!test.Any(l => VendorLayout.IsLevelLabel(l.Text))) break;
