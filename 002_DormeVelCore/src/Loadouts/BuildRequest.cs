@@ -148,7 +148,7 @@ public sealed partial record BuildRequest(
     }
 
     /// <summary>A slot's pick: the first reference of its best match, or null when there is none.</summary>
-    private static PieceRequest? ToPiece(SlotReading slot, string name)
+    private static PieceRequest? ToPiece(SlotReading slot, string key)
     {
         var best = slot.Best;
         if (best is null)
@@ -168,7 +168,7 @@ public sealed partial record BuildRequest(
         IEnumerable<string> fallbacks = slot.IsSure ? [] : slot.Matches.Skip(1).SelectMany(Refs);
         // Candidates are the best match's later references first, then those of weaker matches, so
         // the strongest guess's own aliases lead the alternatives list.
-        return new(name, primary, slot.IsSure, Alternatives(primary, Refs(best).Skip(1).Concat(fallbacks)));
+        return new(key, primary, slot.IsSure, Alternatives(primary, Refs(best).Skip(1).Concat(fallbacks)));
     }
 
     /// <summary>One guess's item as a skill pick — its clearest name, or null when it names nothing.</summary>
