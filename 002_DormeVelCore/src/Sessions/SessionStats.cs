@@ -103,16 +103,16 @@ public sealed record SessionStats
                 rates.FirstOrDefault(r => r.SessionId == longest.Id)?.PerHour ?? 0),
             Rates = rates,
             XpSources = awardXp <= 0 ? [] : events.GroupBy(e => SessionRecap.XpReason(e.Name), StringComparer.OrdinalIgnoreCase)
-                .Select(g => (Source: g.Key, XpEvent: g.Sum(e => e.Amount!.Value)))
-                .OrderByDescending(g => g.XpEvent).Take(TopSources)
-                .Select(g => new XpSource(g.Source, g.XpEvent, (double)g.XpEvent / awardXp)).ToList(),
+                .Select(g => (Source: g.Key, Xp: g.Sum(e => e.Amount!.Value)))
+                .OrderByDescending(g => g.Xp).Take(TopSources)
+                .Select(g => new XpSource(g.Source, g.Xp, (double)g.Xp / awardXp)).ToList(),
             Drops = DropsOf(ordered, catalog),
         };
     }
 
     private static List<ItemDrops> DropsOf(IReadOnlyList<TrackingSession> sessions, ItemCatalog catalog)
     {
-        var drops = new Dictionary<string, List<(string Key, ItemDrop Drop)>>(StringComparer.Ordinal);
+        var drops = new Dictionary<string, List<(string Name, ItemDrop Drop)>>(StringComparer.Ordinal);
 
         foreach (var session in sessions)
         foreach (var ev in session.Events)
@@ -138,7 +138,7 @@ public sealed record SessionStats
         {
             // Spellings that fold to the same key share one entry, shown under the most frequent
             // spelling. On a tie, the spelling seen first wins, because the sort is stable.
-            var name = drops.GroupBy(d => d.Key).OrderByDescending(g => g.Count()).First().Key;
+            var name = drops.GroupBy(d => d.Name).OrderByDescending(g => g.Count()).First().Key;
             return new ItemDrops(name, catalog.Rarity(name),
                 drops.Select(d => d.Drop).OrderBy(d => d.At).ToList());
         }).OrderByDescending(d => d.Rarity).ThenByDescending(d => d.Count)
