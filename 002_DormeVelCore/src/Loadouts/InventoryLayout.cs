@@ -38,7 +38,7 @@ public sealed class InventoryLayout
     public static InventoryLayout? Find(IReadOnlyList<OcrTextLine> lines, int frameWidth, int frameHeight)
     {
         // The first matching line per anchor is used.
-        List<(double IconX, double IconY, double FrameX, double FrameY)> matches = [];
+        List<(double InventoryX, double InventoryY, double FrameX, double FrameY)> matches = [];
 
         foreach ((String label, Boolean prefix, Double left, Double top) in Anchors)
         {
@@ -58,7 +58,7 @@ public sealed class InventoryLayout
 
         // Centroids of both point sets; the offset is then chosen so the scaled inventory centroid
         // lands on the frame centroid.
-        double cx = matches.Average(a => a.IconX), cy = matches.Average(a => a.IconY);
+        double cx = matches.Average(a => a.InventoryX), cy = matches.Average(a => a.InventoryY);
         double fx = matches.Average(a => a.FrameX), fy = matches.Average(a => a.FrameY);
         double sxy = 0, sxx = 0;
         foreach (var (ix, iy, odx, ody) in matches)
