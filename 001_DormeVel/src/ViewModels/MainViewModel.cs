@@ -1113,7 +1113,7 @@ public sealed partial class MainViewModel : ObservableObject
     private async Task StopSessionAsync()
     {
         // The game's state is read before stopping, because stopping the capture can report
-        // WaitingForWindow and clear IsGameRunning through SetStatus.
+        // WaitingForGame and clear IsGameRunning through SetStatus.
         var gameOpen = IsGameRunning;
         // Events still buffered in the capture come back from StopAsync and are recorded before
         // the session is snapshotted, so the last readings reach the saved session.
@@ -1555,7 +1555,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (state == TrackerState.WaitingForGame)
         {
             IsGameRunning = false;
-            // ??= keeps the time the window was first lost, so repeated WaitingForWindow reports
+            // ??= keeps the time the window was first lost, so repeated WaitingForGame reports
             // don't restart the 20-second grace.
             _gameGoneSince ??= DateTimeOffset.Now;
         }

@@ -154,7 +154,7 @@ public sealed class LoadoutReader
 
     ReferencePack _pack;
 
-    /// <param name="pack">The texture reference pack (see ReferencePack.Of).</param>
+    /// <param name="pack">The texture reference pack (see ReferencePack.Load).</param>
     public LoadoutReader(ReferencePack pack)
     {
         _pack = pack;

@@ -20,7 +20,7 @@ public static class ModuleResolver
         choices is not null && choices.TryGetValue(module.Id, out var chosen) ? chosen : module.OnByDefault;
 
     /// <summary>
-    /// What ends up running. A dependancy must itself be running, not merely chosen.
+    /// What ends up running. A dependency must itself be running, not merely chosen.
     /// </summary>
     public static IReadOnlySet<string> Resolve(IReadOnlyList<AppModule> modules, IReadOnlyDictionary<string, bool>? choices, Func<string, bool> isFlagOn)
     {

@@ -2,5 +2,5 @@ using DormeVel.Core.Loadouts;
 
 namespace DormeVel.Core.Sessions;
 
-/// <summary>一次 runtime session 的一條掉落（Name+Rarity 唯一）。</summary>
+/// <summary>One drop in a session, unique by Name and Rarity.</summary>
 public sealed record SessionDrop(string Name, ItemRarity Rarity);

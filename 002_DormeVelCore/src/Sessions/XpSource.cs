@@ -1,4 +1,4 @@
 namespace DormeVel.Core.Sessions;
 
-/// <summary>單一 XP 供應來源：來源 label + 投入總 XP + 佔該 session 總 XP 的比率（0–1）。</summary>
+/// <summary>One source of XP: its label, the XP it gave, and its share of the session's XP (0–1).</summary>
 public sealed record XpSource(string Name, long Xp, double Share);
