@@ -1,11 +1,11 @@
 // Writes references.zip beside this file, the build reader's reference pack, through the reader's own
-// ReferencePack.Save: run `dotnet run 001_DormeVel/Assets/references.cs` after changing the list.
+// ReferencePack.Save: run `dotnet run DormeVel/Assets/references.cs` after changing the list.
 // Each picture is a plain synthetic drawing (light shapes on black), distinct in outline so the
 // edge matcher tells the items of one slot apart.
 // The weapons and the high-end, named and exotic gear are the vendor catalogue's
-// (002_DormeVelCore/src/Vendors/catalog.json), with its rarities (high_end where it gives none); the
+// (DormeVelCore/src/Vendors/catalog.json), with its rarities (high_end where it gives none); the
 // signature weapons, the gear set's pieces and the skills are the pack's own, as they are no vendor items.
-#:project ../../002_DormeVelCore/DormeVelCore.csproj
+#:project ../../DormeVelCore/DormeVelCore.csproj
 #:property TargetFramework=net10.0-windows10.0.19041.0
 #:property EnableWindowsTargeting=true
 #:property PublishAot=false
